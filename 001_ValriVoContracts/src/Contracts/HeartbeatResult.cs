@@ -1,0 +1,5 @@
+using System;
+
+namespace ValriVo.Contracts;
+
+public sealed record HeartbeatResult(DateTimeOffset AcceptedAt);

@@ -1,0 +1,3 @@
+namespace ValriVo.Contracts;
+
+public sealed record SetPasswordRequest(string Password, string Code);

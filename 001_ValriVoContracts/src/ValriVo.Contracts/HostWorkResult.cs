@@ -1,0 +1,3 @@
+namespace ValriVo.Contracts;
+
+public sealed record HostWorkResult(bool Succeeded, bool Retryable, string Code);

@@ -1,0 +1,3 @@
+namespace ValriVo.Contracts;
+
+public sealed record PremiumQuoteItem(string InstitutionName, decimal Premium);

@@ -1,0 +1,7 @@
+namespace ValriVo.Contracts;
+
+public static class RelayRoles
+{
+    public const string Host = "host";
+    public const string Client = "client";
+}

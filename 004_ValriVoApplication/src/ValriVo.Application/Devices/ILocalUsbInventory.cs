@@ -1,0 +1,6 @@
+namespace ValriVo.Application.Devices;
+
+public interface ILocalUsbInventory
+{
+    Task<UsbInventorySnapshot> GetSnapshotAsync(CancellationToken cancellationToken);
+}

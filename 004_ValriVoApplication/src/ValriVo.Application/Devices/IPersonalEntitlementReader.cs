@@ -1,0 +1,8 @@
+using ValriVo.Domain.Entitlements;
+
+namespace ValriVo.Application.Devices;
+
+public interface IPersonalEntitlementReader
+{
+    Task<PersonalEntitlement> GetAsync(CancellationToken cancellationToken);
+}

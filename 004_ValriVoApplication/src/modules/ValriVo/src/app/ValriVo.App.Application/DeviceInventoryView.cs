@@ -1,0 +1,5 @@
+namespace ValriVo.Application.Devices;
+
+public sealed record DeviceInventoryView(
+    IReadOnlyList<DeviceListItem> Devices,
+    UsbInventoryStatus Status);
