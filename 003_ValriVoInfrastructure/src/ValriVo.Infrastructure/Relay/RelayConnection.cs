@@ -2,9 +2,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
-using ValriVo.Application.Abstractions;
-using ValriVo.Application.Protocols;
-using ValriVo.Domain.Routing;
 
 namespace ValriVo.Infrastructure.Relay;
 

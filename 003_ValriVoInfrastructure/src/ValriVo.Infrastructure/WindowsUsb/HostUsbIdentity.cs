@@ -14,7 +14,7 @@ public sealed record UsbIdentityAlias(
 
 public sealed record HostUsbIdentity(
     string Status,
-    string PhysicalIdentityHash,
+    string? PhysicalIdentityHash = null,
     IReadOnlyList<UsbIdentityAlias>? Aliases = null);
 
 public sealed record HostUsbDeviceReport(

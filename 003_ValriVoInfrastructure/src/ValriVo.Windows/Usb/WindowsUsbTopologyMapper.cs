@@ -40,18 +40,18 @@ public sealed class WindowsUsbTopologyMapper
     {
         if(isHub)
         {
-            if(item.RemovableFromParent==true)return UsbConnectionPath.DetachableHub;
-            if(item.RemovableFromParent==null)return UsbConnectionPath.None;
+            if(item.RemovableFromParent==true)return UsbConnectionPath.ExternalHub;
+            if(item.RemovableFromParent==null)return UsbConnectionPath.Unknown;
         }
         var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase){item.InstanceId};var parent=item;var passedRemovableHub=false;
         for(var depth=0;depth<24;depth++)
         {
-            if(string.IsNullOrWhiteSpace(parent.ParentInstanceId)||!byId.TryGetValue(parent.ParentInstanceId,out var next)||!seen.Add(next.InstanceId))return UsbConnectionPath.None;
-            if(IsRootHub(next))return passedRemovableHub?UsbConnectionPath.None:UsbConnectionPath.Direct;
-            if(IsHub(next)){if(next.RemovableFromParent==true)return UsbConnectionPath.DetachableHub;if(next.RemovableFromParent==null)passedRemovableHub=true;}
+            if(string.IsNullOrWhiteSpace(parent.ParentInstanceId)||!byId.TryGetValue(parent.ParentInstanceId,out var next)||!seen.Add(next.InstanceId))return UsbConnectionPath.Unknown;
+            if(IsRootHub(next))return passedRemovableHub?UsbConnectionPath.Unknown:UsbConnectionPath.BuiltInPort;
+            if(IsHub(next)){if(next.RemovableFromParent==true)return UsbConnectionPath.ExternalHub;if(next.RemovableFromParent==null)passedRemovableHub=true;}
             parent=next;
         }
-        return UsbConnectionPath.None;
+        return UsbConnectionPath.Unknown;
     }
     public static bool IsHub(WindowsPnpDeviceSnapshot item)=>IsRootHub(item)||HasClass(item.CompatibleIds,"09")||(string.Equals(item.DeviceClass,"USB",StringComparison.OrdinalIgnoreCase)&&item.FriendlyName.Contains("hub",StringComparison.OrdinalIgnoreCase));
     static bool IsRootHub(WindowsPnpDeviceSnapshot item)=>item.InstanceId.StartsWith(@"USB\ROOT_HUB",StringComparison.OrdinalIgnoreCase);

@@ -5,8 +5,6 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore.Http;
 using ValriVo.Contracts;
 using ValriVo.Domain;
-using ValriVo.Infrastructure.Operations;
-using ValriVo.Infrastructure.Security;
 
 namespace ValriVo.Web.Client;
 

@@ -42,7 +42,7 @@ public sealed class DirectConnector
 
     /// <summary>建立直连会话；超时或失败返回 null 交由调用方回落到中转。</summary>
     public async Task<DirectPeer?> ConnectAsync(RemoteAccount account, Guid sessionId, DirectTicket ticket,
-        bool isHost, TimeSpan? giveUpAfter, CancellationToken cancellationToken)
+        bool isHost, TimeSpan? giveUpAfter = null, CancellationToken cancellationToken = default)
     {
         using var attempt = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         if (giveUpAfter is { } budget)

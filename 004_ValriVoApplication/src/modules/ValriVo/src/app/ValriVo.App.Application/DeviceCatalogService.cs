@@ -26,7 +26,7 @@ public sealed class DeviceCatalogService(
                 decision.UpgradeRequired,
                 peripheral.ConnectionPath switch
                 {
-                    UsbConnectionPath.Direct => "本机 USB 路径",
+                    UsbConnectionPath.BuiltInPort => "本机 USB 路径",
                     UsbConnectionPath.ExternalHub => "外接 USB Hub",
                     _ => "拓扑待确认"
                 },
