@@ -31,7 +31,7 @@ public sealed class DeviceStateStore
         }
     }
 
-    public void SaveLogin(SavedLogin login)
+    public void SaveLogin(SavedLogin? login)
     {
         lock (_gate)
         {
