@@ -3,8 +3,9 @@ using ValriVo.Infrastructure.WindowsUsb;
 
 namespace ValriVo.Tests.Support;
 
+/// <summary>usbipd 服务只能有一个（3240 端口），要它的测试都进这一组；这一组也带一个服务替身。</summary>
 [CollectionDefinition(Name)]
-public sealed class UsbStandInCollection : ICollectionFixture<UsbStandInFixture>
+public sealed class UsbStandInCollection : ICollectionFixture<UsbStandInFixture>, ICollectionFixture<RemoteServiceFixture>
 {
     public const string Name = "UsbStandIn";
 }
