@@ -54,8 +54,7 @@ public class DesktopWebTests(RemoteServiceFixture service)
     [Fact]
     public async Task Diagnostic_export_zips_the_state_summary_and_the_log_with_the_page_error()
     {
-        await using var app = await DesktopWebProcess.StartAsync(service.BaseUrl, Token,
-            new Dictionary<string, string> { ["HOME"] = Directory.CreateTempSubdirectory("valrivo-home-").FullName });
+        await using var app = await DesktopWebProcess.StartAsync(service.BaseUrl, Token);
         using var client = app.CreateClient(Token);
 
         var logged = await client.PostAsJsonAsync("api/local/diagnostics/client-log", new { message = "按钮点不动", source = "settings.js" });

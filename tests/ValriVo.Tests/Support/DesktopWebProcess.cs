@@ -28,6 +28,7 @@ public sealed class DesktopWebProcess : IAsyncDisposable
         foreach (var argument in new[] { program, "--urls", "http://127.0.0.1:0", "--RemoteService:BaseUrl", service.ToString(),
                      "--RemoteService:DataDirectory", data, "--Logging:LogLevel:Microsoft.Hosting.Lifetime", "Information" })
             start.ArgumentList.Add(argument);
+        start.Environment["HOME"] = data; // 自启动项和桌面文件夹都落在这次的临时目录里
         foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
         start.Environment["VALRIVO_DESKTOP_SESSION_TOKEN"] = token;
