@@ -107,52 +107,8 @@ public sealed class HostSideTests(RemoteServiceFixture service) : IClassFixture<
         Assert.Null(await hostLink.IsSessionDirectAsync(Guid.NewGuid(), default));
     }
 
-    /// <summary>与 Program.cs 桌面 + Windows 分支相同的注册。</summary>
-    private ServiceProvider BuildHost(string? data = null)
-    {
-        var folder = data ?? _data;
-        return new ServiceCollection().AddLogging()
-            .AddSingleton<IWindowsPnpProvider, WindowsPnpProvider>()
-            .AddSingleton<IUsbipdCli, UsbipdCli>()
-            .AddSingleton<IUsbDeviceControl, WindowsUsbDeviceControl>()
-            .AddSingleton(new UsbKeyTakeoverOptions())
-            .AddSingleton<UsbKeyTakeover>()
-            .AddSingleton(new RemoteServiceOptions { ServerBaseUrl = service.BaseUrl, SingleUser = true })
-            .AddSingleton(new DeviceStateStore(folder))
-            .AddSingleton(_ => new LocalSettings(folder, Get<ILogger<LocalSettings>>(_)))
-            .AddSingleton<RemoteAccountService>()
-            .AddSingleton(_ => new DirectConnector(Get<RemoteAccountService>(_), Get<ILogger<DirectConnector>>(_))
-                { ExtraCandidate = sessionId => _.GetService<LinkSidecar>()?.CandidateFor(sessionId) })
-            .AddSingleton<HostServerClient>()
-            .AddSingleton(new WindowsTokenIdentityOptions())
-            .AddSingleton<IWindowsTokenMiddlewareDiscovery, WindowsTokenMiddlewareDiscovery>()
-            .AddSingleton<IWindowsTokenIdentitySource, WinSCardWindowsTokenIdentitySource>()
-            .AddSingleton<IWindowsTokenIdentitySource, Pkcs11WindowsTokenIdentitySource>()
-            .AddSingleton<IWindowsTokenIdentitySource, SkfWindowsTokenIdentitySource>()
-            .AddSingleton<IWindowsTokenIdentitySource, WindowsCertificateProviderIdentitySource>()
-            .AddSingleton<IWindowsTokenIdentityProvider, CompositeWindowsTokenIdentityProvider>()
-            .AddSingleton(new HostUsbIdentityCache(Path.Combine(folder, "host-usb-identity.json")))
-            .AddSingleton<HostUsbIdentityResolver>()
-            .AddSingleton(_ => new LinkSidecar(Get<RemoteAccountService>(_), folder, Get<ILogger<LinkSidecar>>(_)))
-            .AddHostedService<HostHeartbeatWorker>()
-            .AddSingleton(_ =>
-            {
-                var (accounts, settings) = (Get<RemoteAccountService>(_), Get<LocalSettings>(_));
-                return new HostRelaySessions(Get<UsbKeyTakeover>(_), Get<ILogger<HostRelaySessions>>(_))
-                {
-                    DataDirectory = folder,
-                    UploadSample = Get<HostServerClient>(_).UploadSampleAsync,
-                    AppVersion = "test",
-                    AcceptLink = (work, token) => work.Direct is not null && settings.PreferDirect && accounts.DeviceAccount is { } account
-                        ? Get<LinkSidecar>(_).AcceptAsync(account, work, token) : Task.FromResult<Stream?>(null),
-                    ConnectDirect = (work, token) => settings.PreferDirect && accounts.DeviceAccount is { } account
-                        ? Get<DirectConnector>(_).ConnectAsync(account, work.SessionId, work.Direct!, true, cancellationToken: token)
-                        : Task.FromResult<ValriVo.Infrastructure.Direct.DirectPeer?>(null),
-                };
-            })
-            .AddHostedService<HostWorkWorker>()
-            .BuildServiceProvider();
-    }
+    private ServiceProvider BuildHost(string? data = null) =>
+        new ServiceCollection().AddLogging().AddWindowsDesktop(service.BaseUrl, data ?? _data).BuildServiceProvider();
 
     private static T Get<T>(IServiceProvider services) where T : notnull => services.GetRequiredService<T>();
 
