@@ -69,3 +69,18 @@ public class DesktopWebTests(RemoteServiceFixture service)
         Assert.Contains("页面出错 Source=settings.js Message=按钮点不动", await logText.ReadToEndAsync());
     }
 }
+
+[Collection(UsbStandInCollection.Name)]
+public class DesktopComponentTests(UsbStandInFixture usb, RemoteServiceFixture service)
+{
+    [Fact]
+    public async Task Local_components_check_finds_usbipd_and_says_what_is_missing()
+    {
+        await using var app = await DesktopWebProcess.StartAsync(service.BaseUrl, "desktop-secret", usb.Environment);
+        using var client = app.CreateClient("desktop-secret");
+
+        var components = await client.GetFromJsonAsync<ValriVo.Web.Local.LocalComponentStatus[]>("api/local/components");
+
+        Assert.Equal([("共享组件", true), ("接入组件", false), ("账号", false)], components!.Select(item => (item.Name, item.Ready)));
+    }
+}
