@@ -1,4 +1,3 @@
-using System.Reflection;
 using ValriVo.Contracts;
 using ValriVo.Infrastructure.WindowsUsb;
 using ValriVo.Web.Local;
@@ -17,10 +16,6 @@ public sealed class HostHeartbeatWorker(
     ILogger<HostHeartbeatWorker> logger) : BackgroundService
 {
     private static readonly TimeSpan Interval = TimeSpan.FromSeconds(30);
-
-    private static readonly string AppVersion =
-        Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
-            ?.InformationalVersion.Split('+')[0] ?? "unknown";
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -72,7 +67,7 @@ public sealed class HostHeartbeatWorker(
                 report.Device.SerialNumber, report.Device.Manufacturer ?? string.Empty, report.Device.Product ?? string.Empty,
                 report.Identity.PhysicalIdentityHash ?? string.Empty, report.Identity.Status)),
         ];
-        await server.HeartbeatAsync(new HeartbeatRequest(AppVersion, unavailable, usb, settings.PreferDirect), cancellationToken);
+        await server.HeartbeatAsync(new HeartbeatRequest(UpdateService.CurrentVersion, unavailable, usb, settings.PreferDirect), cancellationToken);
         logger.LogDebug("心跳已送达，报告 {Count} 只 USB", usb.Length);
     }
 }
