@@ -1,6 +1,6 @@
 // Stand-in for the WiX Burn engine (a host program) behind WixToolset.BootstrapperApplicationApi: a plain engine that
-// reads the launch action and display from the command line, keeps variables in memory, and answers detect, plan and
-// apply with success and progress.
+// reads the launch action, display and NAME=VALUE variables from the command line, keeps variables in memory, answers
+// detect, plan and apply with success and progress, and remembers a finished install in a small record file.
 using System.Reflection;
 
 namespace WixToolset.BootstrapperApplicationApi;
@@ -10,14 +10,20 @@ public static class ManagedBootstrapperApplication
     /// <summary>Runs the bootstrapper application against the stand-in engine; the process exits with the code given to Quit.</summary>
     public static void Run(BootstrapperApplication application)
     {
-        var args = Environment.GetCommandLineArgs().Skip(1).Select(a => a.TrimStart('/', '-').ToLowerInvariant()).ToHashSet();
+        var raw = Environment.GetCommandLineArgs().Skip(1).ToList();
+        var args = raw.Select(a => a.TrimStart('/', '-').ToLowerInvariant()).ToHashSet();
         var command = new Command(
             args.Contains("uninstall") ? LaunchAction.Uninstall : args.Contains("repair") ? LaunchAction.Repair : args.Contains("modify") ? LaunchAction.Modify : LaunchAction.Install,
             args.Contains("quiet") ? Display.None : args.Contains("passive") ? Display.Passive : Display.Full,
             args.Contains("upgrade") ? RelationType.Upgrade : RelationType.None);
         var engine = new Engine(application);
+        foreach (var pair in raw.Where(a => a.Contains('=')).Select(a => a.Split('=', 2))) engine.SetVariableString(pair[0], pair[1]);
         engine.Log(LogLevel.Standard, $"启动：{command.Action}，界面 {command.Display}，关联 {command.Relation}");
-        application.Start(engine, command);
+        // Burn runs the application on a thread of its own, "UIThread", in the single-threaded apartment that WPF needs.
+        var ui = new Thread(() => application.Start(engine, command)) { Name = "UIThread" };
+        if (OperatingSystem.IsWindows()) ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ui.Join();
         Environment.Exit(engine.ExitCode);
     }
 
@@ -32,6 +38,7 @@ public static class ManagedBootstrapperApplication
             ["WixBundleInstalled"] = 0L,
         };
         private readonly Lock _gate = new();
+        private readonly string _installedRecord = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WujieCA", "bundle-installed");
         private LaunchAction? _planned;
 
         public int ExitCode { get; private set; }
@@ -39,8 +46,13 @@ public static class ManagedBootstrapperApplication
         public string? GetVariableString(string name) { lock (_gate) return _variables.TryGetValue(name, out var v) ? v.ToString() : null; }
         public long GetVariableNumeric(string name) { lock (_gate) return _variables.TryGetValue(name, out var v) ? Convert.ToInt64(v) : 0; }
         public void SetVariableNumeric(string name, long value) { lock (_gate) _variables[name] = value; Log(LogLevel.Standard, $"变量 {name} = {value}"); }
+        public void SetVariableString(string name, string value) { lock (_gate) _variables[name] = value; Log(LogLevel.Standard, $"变量 {name} = {value}"); }
 
-        public void Detect() => Work("检测", () => application.RaiseDetectComplete(0));
+        public void Detect() => Work("检测", () =>
+        {
+            SetVariableNumeric("WixBundleInstalled", File.Exists(_installedRecord) ? 1 : 0);
+            application.RaiseDetectComplete(0);
+        });
 
         public void Plan(LaunchAction action) => Work($"计划 {action}", () => { _planned = action; application.RaisePlanComplete(0); });
 
@@ -52,6 +64,12 @@ public static class ManagedBootstrapperApplication
             {
                 application.RaiseExecuteProgress(percent);
                 Thread.Sleep(50);
+            }
+            if (action == LaunchAction.Uninstall) File.Delete(_installedRecord);
+            else
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_installedRecord)!);
+                File.WriteAllText(_installedRecord, GetVariableString("WixBundleVersion"));
             }
             application.RaiseApplyComplete(0);
         });
