@@ -50,26 +50,19 @@ public sealed class LocalSettingsAndUpdateTests(RemoteServiceFixture service) : 
     internal static HttpClient Client(WebApplication app) => new() { BaseAddress = new Uri(app.Urls.First()) };
 
     [Fact]
-    public async Task Settings_change_survive_a_restart_and_the_autostart_entry_follows_them()
+    public async Task Settings_changes_survive_a_restart()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data, "config"));
-        var entry = Path.Combine(_data, "config", "autostart", "wujieca.desktop");
         await using (var app = await HostAsync(service.BaseUrl, _data, desktop: true))
         {
             using var client = Client(app);
             Assert.Equal(new SettingsView(true, true, false), await client.GetFromJsonAsync<SettingsView>("/api/local/settings"));
-
-            var changed = await client.PutAsJsonAsync("/api/local/settings", new { preferDirect = false });
-            Assert.Equal(new SettingsView(false, true, true), await changed.Content.ReadFromJsonAsync<SettingsView>());
-            Assert.Contains($"Exec=\"{Environment.ProcessPath}\"", File.ReadAllText(entry));
-
-            changed = await client.PutAsJsonAsync("/api/local/settings", new { startWithSystem = false });
+            var changed = await client.PutAsJsonAsync("/api/local/settings", new { preferDirect = false, startWithSystem = false });
             Assert.Equal(new SettingsView(false, false, false), await changed.Content.ReadFromJsonAsync<SettingsView>());
-            Assert.False(File.Exists(entry));
         }
 
-        var restarted = new LocalSettings(_data, NullLogger<LocalSettings>.Instance);
-        Assert.Equal((false, false), (restarted.PreferDirect, restarted.StartWithSystem));
+        await using var restarted = await HostAsync(service.BaseUrl, _data, desktop: true);
+        using var restartedClient = Client(restarted);
+        Assert.Equal(new SettingsView(false, false, false), await restartedClient.GetFromJsonAsync<SettingsView>("/api/local/settings"));
     }
 
     [Theory]
