@@ -34,6 +34,7 @@ internal sealed class Device(Guid userId, string machineCode)
     public Guid UserId { get; } = userId;
     public string MachineCode { get; } = machineCode;
     public string Name { get; set; } = "";
+    public bool PreferDirect { get; set; } = true;
     public Queue<Session> Work { get; } = new();
 }
 
@@ -230,6 +231,7 @@ internal sealed class ServiceState(ILogger logger, string stunHost, int stunPort
     /// <summary>按设备 + IdentityHash（为空时用 StableIdentity）建立或更新共享；这次心跳报到的共享记为在线。</summary>
     public HeartbeatResult Heartbeat(Caller caller, HeartbeatRequest request) => Locked(() =>
     {
+        caller.Device.PreferDirect = request.PreferDirect != false;
         foreach (var usb in request.Usb ?? [])
         {
             var key = string.IsNullOrEmpty(usb.IdentityHash) ? "s:" + usb.StableIdentity : "h:" + usb.IdentityHash;
@@ -470,7 +472,8 @@ internal sealed class ServiceState(ILogger logger, string stunHost, int stunPort
         Pulse();
     }
 
-    private DirectTicket Direct(Session session) => new(stunHost, stunPort, session.KeyBase64);
+    /// <summary>主机最近一次心跳说不要直连时，主机任务和申请人的票据都不带直连。</summary>
+    private DirectTicket? Direct(Session session) => session.Share.Device.PreferDirect ? new(stunHost, stunPort, session.KeyBase64) : null;
 
     private static RequestDto Dto(AccessRequest request) => new(request.Id, request.Share.Id, request.Share.DisplayName,
         request.Share.Owner.Id, request.Requester.Id, request.Requester.DisplayName, request.Session?.Id, request.Purpose,

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -17,7 +18,7 @@ namespace ValriVo.Tests;
 
 /// <summary>主机这一侧（任务 10、11、12）：心跳、服务一次会话、备用通道，按 Program.cs 的组装对着替身跑。</summary>
 [Collection(UsbStandInCollection.Name)]
-public sealed class HostSideTests(RemoteServiceFixture service) : IClassFixture<RemoteServiceFixture>, IDisposable
+public sealed class HostSideTests(RemoteServiceFixture service, UsbStandInFixture usb) : IDisposable
 {
     private readonly string _data = Directory.CreateTempSubdirectory("valrivo-host-").FullName;
     private readonly UsbipdCli _usbipd = new();
@@ -76,6 +77,36 @@ public sealed class HostSideTests(RemoteServiceFixture service) : IClassFixture<
         // 开头样本已经到了服务：同一种 USB 的下一个任务不再要样本。
         await ApprovedAsync(owner, client, share.ShareCode);
         Assert.False((await Get<HostServerClient>(host).WaitForWorkAsync(default))!.CollectOpening);
+    }
+
+    [Fact]
+    public async Task A_retryable_failure_is_served_again_once_the_key_is_back()
+    {
+        await using var host = BuildHost();
+        var (owner, _) = await SignInAsync(host, "13900009106");
+        await Hosted<HostHeartbeatWorker>(host).BeatAsync(default);
+        var share = (await owner.GetFromJsonAsync<ShareDto[]>("api/shares"))!.Single(item => item.Vid == "096E");
+        var busId = (await _usbipd.GetStateAsync(default)).Single(item => item.InstanceId.Contains("VID_096E")).BusId!;
+        await _usbipd.UnbindAsync(busId, default);
+        void Plug(string? at)
+        {
+            var state = JsonNode.Parse(File.ReadAllText(usb.UsbipdStatePath))!;
+            state["Devices"]!.AsArray().Single(device => device!["InstanceId"]!.GetValue<string>().Contains("VID_096E"))!["BusId"] = at;
+            File.WriteAllText(usb.UsbipdStatePath, state.ToJsonString());
+        }
+
+        Plug(null); // 任务来的时候证书锁拔掉了：主机报 usbipd_failed，可以重试
+        var client = service.CreateClient((await service.SignInAsync("13900009107", "client-9107")).Token);
+        var sessionId = await ApprovedAsync(owner, client, share.ShareCode);
+        var worker = Hosted<HostWorkWorker>(host);
+        await worker.StartAsync(default);
+        await Task.Delay(TimeSpan.FromSeconds(2));
+        Plug(busId);
+
+        await Until(() => PostAsync<ConnectTicket?>(client, $"api/sessions/{sessionId}/ticket", new { }, HttpStatusCode.Conflict));
+        Assert.True(await BoundAsync(busId));
+        await worker.StopAsync(default);
+        Assert.False(await BoundAsync(busId));
     }
 
     [Fact]

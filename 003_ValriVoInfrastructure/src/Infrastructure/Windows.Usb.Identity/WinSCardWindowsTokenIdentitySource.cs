@@ -16,7 +16,7 @@ public sealed class WinSCardWindowsTokenIdentitySource : IWindowsTokenIdentitySo
     private const uint ScardShareDirect = 3;
     private const uint ScardProtocolUndefined = 0;
     private const uint ScardLeaveCard = 0;
-    private const uint ScardAttrVendorIfdSerialNo = 0x00010303;
+    private const uint ScardAttrVendorIfdSerialNo = 0x00010103;
     private const int ScardSuccess = 0;
     private const int ScardENoReadersAvailable = unchecked((int)0x8010002E);
 

@@ -115,7 +115,7 @@ public sealed class WindowsCertificateProviderIdentitySource : IWindowsTokenIden
             var container = new CspKeyContainerInfo(new CspParameters((int)key.ProviderType, key.Provider, key.Container)
             {
                 KeyNumber = (int)key.KeySpec,
-                Flags = machine ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags,
+                Flags = CspProviderFlags.NoPrompt | (machine ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags),
             });
             return container.Accessible && container.Removable;
         }

@@ -15,8 +15,8 @@ public sealed class WindowsTokenMiddlewareDiscovery(ILogger<WindowsTokenMiddlewa
     private static readonly (WindowsTokenMiddlewareKind Kind, string Export)[] Markers =
         [(WindowsTokenMiddlewareKind.Pkcs11, "C_GetFunctionList"), (WindowsTokenMiddlewareKind.Skf, "SKF_EnumDev")];
 
-    private readonly Lock gate = new();
-    private WindowsTokenMiddlewareModule[]? found;
+    private readonly object _gate = new();
+    private WindowsTokenMiddlewareModule[]? _found;
 
     public IEnumerable<WindowsTokenMiddlewareModule> Discover(CancellationToken cancellationToken)
     {
@@ -25,9 +25,9 @@ public sealed class WindowsTokenMiddlewareDiscovery(ILogger<WindowsTokenMiddlewa
             return [];
         }
 
-        lock (gate)
+        lock (_gate)
         {
-            return found ??= Scan(cancellationToken);
+            return _found ??= Scan(cancellationToken);
         }
     }
 
