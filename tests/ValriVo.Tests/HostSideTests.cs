@@ -26,7 +26,7 @@ public sealed class HostSideTests(RemoteServiceFixture service, UsbStandInFixtur
     public void Dispose() => Directory.Delete(_data, true);
 
     [Fact]
-    public async Task HeartbeatMakesTheUsbipdDevicesSharesOfThisPc()
+    public async Task Heartbeat_makes_the_usbipd_devices_shares_of_this_pc()
     {
         await using var host = BuildHost();
         var (owner, _) = await SignInAsync(host, "13900009101");
@@ -38,7 +38,7 @@ public sealed class HostSideTests(RemoteServiceFixture service, UsbStandInFixtur
     }
 
     [Fact]
-    public async Task ApprovedSessionIsServedOverTheRelayAndTheKeyIsGivenBack()
+    public async Task Approved_session_is_served_over_the_relay_and_the_key_is_given_back()
     {
         await using var host = BuildHost();
         var (owner, _) = await SignInAsync(host, "13900009102");
@@ -110,7 +110,7 @@ public sealed class HostSideTests(RemoteServiceFixture service, UsbStandInFixtur
     }
 
     [Fact]
-    public async Task LinkCarriesAStreamBetweenTwoSidecars()
+    public async Task Link_carries_a_stream_between_two_sidecars()
     {
         await using var host = BuildHost();
         await using var peer = BuildHost(Directory.CreateDirectory(Path.Combine(_data, "client")).FullName);

@@ -115,6 +115,22 @@ public sealed class LocalSettingsAndUpdateTests(RemoteServiceFixture service) : 
     }
 
     [Fact]
+    public async Task A_check_that_fails_after_a_verified_download_leaves_it_ready_to_install()
+    {
+        var own = new RemoteServiceFixture();
+        await own.InitializeAsync();
+        var name = ReleasePlatforms.FileName(ReleasePlatforms.Find(UpdateService.PlatformId)!, "999.0.1");
+        File.WriteAllBytes(Path.Combine(own.UpdatesFolder, name), RandomNumberGenerator.GetBytes(500));
+        await using var app = await HostAsync(own.BaseUrl, _data, desktop: true);
+        using var client = Client(app);
+        Assert.Equal("ready", (await (await client.PostAsync("/api/local/update/check", null)).Content.ReadFromJsonAsync<UpdateState>())!.Status);
+
+        await own.DisposeAsync(); // 服务连不上了
+        Assert.Equal("ready", (await (await client.PostAsync("/api/local/update/check", null)).Content.ReadFromJsonAsync<UpdateState>())!.Status);
+        Assert.Contains("软件包管理器", await (await client.PostAsync("/api/local/update/install", null)).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task A_new_incoming_request_is_written_to_the_log_once()
     {
         var owner = await service.SignInAsync("13800007311", "WATCH-OWNER");

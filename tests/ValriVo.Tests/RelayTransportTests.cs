@@ -15,7 +15,7 @@ namespace ValriVo.Tests;
 public sealed class RelayTransportTests(RemoteServiceFixture service)
 {
     [Fact]
-    public async Task HostAndClientLegsOfOneSessionCarryBytesBothWays()
+    public async Task Host_and_client_legs_of_one_session_carry_bytes_both_ways()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         using var owner = service.CreateClient((await service.SignInAsync("13900006101", "RELAY-HOST")).Token);
@@ -50,7 +50,7 @@ public sealed class RelayTransportTests(RemoteServiceFixture service)
     }
 
     [Fact]
-    public void MetersCountTurnaroundsAndUrbsFromTheUsbIpHeaders()
+    public void Meters_count_turnarounds_and_urbs_from_the_usbip_headers()
     {
         var (turnaround, urbs) = (new RelayTurnaroundMeter(), new UsbIpUrbMeter(true));
         var observers = new RelayStreamObservers(turnaround, urbs);
@@ -74,7 +74,7 @@ public sealed class RelayTransportTests(RemoteServiceFixture service)
     }
 
     [Fact]
-    public async Task RelayRefusesAWrongToken()
+    public async Task Relay_refuses_a_wrong_token()
     {
         var url = new Uri(service.BaseUrl.ToString().Replace("http", "ws") + "relay");
         var refused = await Assert.ThrowsAsync<RelayProtocolException>(
@@ -83,7 +83,7 @@ public sealed class RelayTransportTests(RemoteServiceFixture service)
     }
 
     [Fact]
-    public async Task TwoDirectPeersOnThisMachineCarryBytesBothWaysAndTheEnd()
+    public async Task Two_direct_peers_on_this_machine_carry_bytes_both_ways_and_the_end()
     {
         var key = RandomNumberGenerator.GetBytes(32);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
@@ -98,7 +98,7 @@ public sealed class RelayTransportTests(RemoteServiceFixture service)
     }
 
     [Fact]
-    public async Task PeerWithAnotherKeyDoesNotConnect()
+    public async Task Peer_with_another_key_does_not_connect()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         var (host, client) = Pair(RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(32), timeout.Token);

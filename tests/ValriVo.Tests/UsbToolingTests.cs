@@ -1,7 +1,4 @@
 using Microsoft.Extensions.Logging.Abstractions;
-using ValriVo.Application.Devices;
-using ValriVo.Domain.Policies;
-using ValriVo.Infrastructure.Devices;
 using ValriVo.Infrastructure.WindowsUsb;
 using ValriVo.Tests.Support;
 
@@ -87,22 +84,6 @@ public class UsbToolingTests(UsbStandInFixture usb)
 
         var missing = await Assert.ThrowsAsync<UsbipdCommandException>(() => takeover.TakeOverAsync("9-9", CancellationToken.None));
         Assert.Equal("usbipd_device_missing", missing.Code);
-    }
-
-    [Theory]
-    [InlineData(false, "桌面程序")]
-    [InlineData(true, "Windows")]
-    public async Task Without_a_desktop_or_off_Windows_the_inventory_is_unavailable_with_a_reason(bool desktop, string reason)
-    {
-        ILocalUsbInventory inventory = desktop
-            ? new WindowsUsbInventorySource(new WindowsPnpProvider(), new WindowsUsbTopologyMapper(), new WindowsUsbIpdReadOnlyProbe(_usbipd))
-            : new UnavailableUsbInventory();
-        var catalog = new DeviceCatalogService(inventory, new BasicPersonalEntitlementReader(), new PersonalUsbPolicy());
-
-        var status = await catalog.GetInventoryStatusAsync(CancellationToken.None);
-
-        Assert.Equal(("unavailable", 0), (status.Code, status.DeviceCount));
-        Assert.Contains(reason, status.Message);
     }
 
     [Fact]

@@ -28,22 +28,24 @@ public sealed class DesktopWebProcess : IAsyncDisposable
         foreach (var argument in new[] { program, "--urls", "http://127.0.0.1:0", "--RemoteService:BaseUrl", service.ToString(),
                      "--RemoteService:DataDirectory", data, "--Logging:LogLevel:Microsoft.Hosting.Lifetime", "Information" })
             start.ArgumentList.Add(argument);
-        start.Environment["HOME"] = data; // 自启动项和桌面文件夹都落在这次的临时目录里
+        start.Environment["HOME"] = data; // 桌面文件夹落在这次的临时目录里
         foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
         start.Environment["VALRIVO_DESKTOP_SESSION_TOKEN"] = token;
         var process = Process.Start(start)!;
-        _ = process.StandardError.ReadToEndAsync();
+        // 桌面模式的标准输出只有交接的那一行；日志（服务器模式的监听地址也在里面）写在标准错误上。
+        var (handover, log) = token is not null ? (process.StandardOutput, process.StandardError) : (process.StandardError, process.StandardOutput);
+        _ = log.ReadToEndAsync();
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        while (await process.StandardOutput.ReadLineAsync(timeout.Token) is { } line)
+        while (await handover.ReadLineAsync(timeout.Token) is { } line)
         {
+            if (token is not null) Assert.StartsWith("VALRIVO_READY ", line);
             var address = token is not null
-                ? line.StartsWith("VALRIVO_READY ", StringComparison.Ordinal)
-                    ? JsonDocument.Parse(line["VALRIVO_READY ".Length..]).RootElement.GetProperty("baseUrl").GetString() : null
+                ? JsonDocument.Parse(line["VALRIVO_READY ".Length..]).RootElement.GetProperty("baseUrl").GetString()
                 : line.Contains("Now listening on: ") ? line[(line.IndexOf("http", StringComparison.Ordinal))..].Trim() : null;
             if (address is not null)
             {
-                _ = process.StandardOutput.ReadToEndAsync();
+                _ = handover.ReadToEndAsync();
                 return new DesktopWebProcess(process, new Uri(address.TrimEnd('/') + "/"), data);
             }
         }

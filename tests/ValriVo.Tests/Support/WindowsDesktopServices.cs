@@ -39,6 +39,7 @@ public static class WindowsDesktopServices
         .AddSingleton(new HostUsbIdentityCache(Path.Combine(folder, "host-usb-identity.json")))
         .AddSingleton<HostUsbIdentityResolver>()
         .AddSingleton(_ => new LinkSidecar(Get<RemoteAccountService>(_), folder, Get<ILogger<LinkSidecar>>(_)))
+        .AddHostedService<LinkWarmup>()
         .AddHostedService<HostHeartbeatWorker>()
         .AddSingleton(_ =>
         {

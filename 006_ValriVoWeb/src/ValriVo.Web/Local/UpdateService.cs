@@ -126,7 +126,8 @@ public sealed class UpdateService(RemoteServiceOptions options, string dataDirec
                                               or TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
             logger.LogWarning("检查或下载更新没有完成：{Message}", exception.Message);
-            return State = State with { Status = "failed", Message = "检查或下载更新没有完成，请稍后再试。" };
+            // 已经下载并校验好的新版本不因为这次没查成就作废。
+            return State = State.Status == "ready" ? State : State with { Status = "failed", Message = "检查或下载更新没有完成，请稍后再试。" };
         }
         finally
         {
