@@ -41,11 +41,7 @@ public sealed class HostSideTests(RemoteServiceFixture service, UsbStandInFixtur
     public async Task Approved_session_is_served_over_the_relay_and_the_key_is_given_back()
     {
         await using var host = BuildHost();
-        var (owner, _) = await SignInAsync(host, "13900009102");
-        await Hosted<HostHeartbeatWorker>(host).BeatAsync(default);
-        var share = (await owner.GetFromJsonAsync<ShareDto[]>("api/shares"))!.Single(item => item.Vid == "096E");
-        var busId = (await _usbipd.GetStateAsync(default)).Single(item => item.InstanceId.Contains("VID_096E")).BusId!;
-        await _usbipd.UnbindAsync(busId, default); // 从这台电脑自己拿着证书锁开始
+        var (owner, share, busId) = await SharedKeyAsync(host, "13900009102");
         var client = service.CreateClient((await service.SignInAsync("13900009103", "client-9103")).Token);
         var sessionId = await ApprovedAsync(owner, client, share.ShareCode);
 
@@ -83,11 +79,7 @@ public sealed class HostSideTests(RemoteServiceFixture service, UsbStandInFixtur
     public async Task A_retryable_failure_is_served_again_once_the_key_is_back()
     {
         await using var host = BuildHost();
-        var (owner, _) = await SignInAsync(host, "13900009106");
-        await Hosted<HostHeartbeatWorker>(host).BeatAsync(default);
-        var share = (await owner.GetFromJsonAsync<ShareDto[]>("api/shares"))!.Single(item => item.Vid == "096E");
-        var busId = (await _usbipd.GetStateAsync(default)).Single(item => item.InstanceId.Contains("VID_096E")).BusId!;
-        await _usbipd.UnbindAsync(busId, default);
+        var (owner, share, busId) = await SharedKeyAsync(host, "13900009106");
         void Plug(string? at)
         {
             var state = JsonNode.Parse(File.ReadAllText(usb.UsbipdStatePath))!;
@@ -149,6 +141,17 @@ public sealed class HostSideTests(RemoteServiceFixture service, UsbStandInFixtur
     {
         var login = await service.SignInAsync(phone, Get<DeviceStateStore>(host).Current.MachineCode);
         return (service.CreateClient(login.Token), Get<RemoteAccountService>(host).SignIn(login));
+    }
+
+    /// <summary>这台电脑登录、心跳一次，证书锁成了共享；从这台电脑自己拿着证书锁开始。</summary>
+    private async Task<(HttpClient Owner, ShareDto Share, string BusId)> SharedKeyAsync(IServiceProvider host, string phone)
+    {
+        var (owner, _) = await SignInAsync(host, phone);
+        await Hosted<HostHeartbeatWorker>(host).BeatAsync(default);
+        var share = (await owner.GetFromJsonAsync<ShareDto[]>("api/shares"))!.Single(item => item.Vid == "096E");
+        var busId = (await _usbipd.GetStateAsync(default)).Single(item => item.InstanceId.Contains("VID_096E")).BusId!;
+        await _usbipd.UnbindAsync(busId, default);
+        return (owner, share, busId);
     }
 
     private static async Task<Guid> ApprovedAsync(HttpClient owner, HttpClient client, string shareCode)
