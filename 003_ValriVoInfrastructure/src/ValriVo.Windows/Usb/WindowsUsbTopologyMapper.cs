@@ -20,12 +20,12 @@ public sealed class WindowsUsbTopologyMapper
             var isHub=IsHub(item);
             if(!isHub && IsExcluded(item,signatures)) continue;
             var connection=Classify(item,byId,isHub);
-            var (vendor,vendorName,product)=Identity(item.InstanceId);
-            devices.Add(new UsbPeripheral(IdOf(item.InstanceId),string.IsNullOrWhiteSpace(item.FriendlyName)?"USB 设备":item.FriendlyName,string.Empty,false,connection,isHub,false,vendor,vendorName,product));
+            var (vendor,product,serialTail)=Identity(item.InstanceId);
+            devices.Add(new UsbPeripheral(IdOf(item.InstanceId),string.IsNullOrWhiteSpace(item.FriendlyName)?"USB 设备":item.FriendlyName,string.Empty,false,connection,isHub,false,vendor,product,serialTail));
         }
         return devices.OrderBy(item=>!item.IsHub?1:0).ThenBy(item=>item.Name,StringComparer.OrdinalIgnoreCase).ToArray();
     }
-    public static (string vendorId,string vendorName,string productId) Identity(string instanceId)
+    public static (string vendorId,string productId,string serialTail) Identity(string instanceId)
     {
         var parts=instanceId.Trim().ToUpperInvariant().Split('\\');
         if(parts.Length<3 || !parts[1].StartsWith("VID_",StringComparison.Ordinal)) return (string.Empty,string.Empty,string.Empty);
