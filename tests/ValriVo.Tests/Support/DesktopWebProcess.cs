@@ -23,7 +23,7 @@ public sealed class DesktopWebProcess : IAsyncDisposable
     {
         var data = Directory.CreateTempSubdirectory("valrivo-desktop-").FullName;
         var program = Path.Combine(Path.GetDirectoryName(UsbStandInFixture.StubsBin)!, "..",
-            "006_ValriVoWeb", "src", "apps", "Desktop.Web", "bin", "Debug", "net10.0", "Desktop.Web.dll");
+            "src", "Desktop.Web", "bin", "Debug", "net10.0", "Desktop.Web.dll");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in new[] { program, "--urls", "http://127.0.0.1:0", "--RemoteService:BaseUrl", service.ToString(),
                      "--RemoteService:DataDirectory", data, "--Logging:LogLevel:Microsoft.Hosting.Lifetime", "Information" })
