@@ -43,19 +43,19 @@ public sealed class ValriVoBootstrapperApplication : BootstrapperApplication
         };
 
         // Engine/BA events arrive on BA threads — always hop to the dispatcher.
-        DetectComplete += (_, e) => _dispatcher.Invoke(new Action(() => _viewModel.OnDetectComplete(e)));
-        PlanComplete += (_, e) => _dispatcher.Invoke(new Action(() => _viewModel.OnPlanComplete(e)));
-        ApplyComplete += (_, e) => _dispatcher.Invoke(new Action(() => _viewModel.OnApplyComplete(e)));
-        ExecuteProgress += (_, e) => _dispatcher.Invoke(new Action(() => _viewModel.OnExecuteProgress(e)));
-        ExecuteMsiMessage += (_, e) => _dispatcher.Invoke(new Action(() => _viewModel.OnExecuteMsiMessage(e)));
-        Error += (_, e) => _dispatcher.Invoke(new Action(() => _viewModel.OnError(e)));
+        DetectComplete += (_, e) => _dispatcher.Invoke(() => _viewModel.OnDetectComplete(e));
+        PlanComplete += (_, e) => _dispatcher.Invoke(() => _viewModel.OnPlanComplete(e));
+        ApplyComplete += (_, e) => _dispatcher.Invoke(() => _viewModel.OnApplyComplete(e));
+        ExecuteProgress += (_, e) => _dispatcher.Invoke(() => _viewModel.OnExecuteProgress(e));
+        ExecuteMsiMessage += (_, e) => _dispatcher.Invoke(() => _viewModel.OnExecuteMsiMessage(e));
+        Error += (_, e) => _dispatcher.Invoke(() => _viewModel.OnError(e));
 
         if (_command!.Display == Display.Full)
         {
             var window = new MainWindow { DataContext = _viewModel };
             Application.Current.MainWindow = window;
 
-            window.Closed += (_, ___) => _dispatcher.InvokeShutdown();
+            window.Closed += (_, __) => _dispatcher.InvokeShutdown();
             // Start detect only after the window exists.
             engine.Detect();
             window.Show();

@@ -109,10 +109,10 @@ public sealed class MainViewModel : INotifyPropertyChanged
             else Fail("无界CA 需要 Windows 10 1903 或更高版本的 64 位系统。");
             return;
         }
-        if (!IsUninstalling && TryGetUnsupportedUsbRuntimeVersion(out var unsupportedUsbRuntimeVersion))
+        if (!IsUninstalling && TryGetUnsupportedUsbIpWin2Version(out var unsupportedUsbIpWin2Version))
         {
             FinalExitCode = 1603;
-            var message = $"这台电脑已经装有不兼容的 USB 连接组件（版本 {unsupportedUsbRuntimeVersion}）。请先在「设置 > 应用」里卸载 USBip，再重新运行无界CA 安装程序。";
+            var message = $"这台电脑已经装有不兼容的 USB 连接组件（版本 {unsupportedUsbIpWin2Version}）。请先在「设置 > 应用」里卸载 USBip，再重新运行无界CA 安装程序。";
             if (IsHeadless) Dispatcher.CurrentDispatcher.InvokeShutdown();
             else Fail(message);
             return;
@@ -173,9 +173,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
         else Fail("安装程序遇到问题：" + exception.Message);
     }
     private void Fail(string message) { OperationRunning = false; ErrorMessage = message; CurrentView = new ErrorView { DataContext = this }; }
-    private static readonly Version[] SupportedUsbRuntimeVersions = [new Version(0, 9, 7, 7), new Version(0, 9, 8, 0), new Version(0, 9, 8, 1)];
+    private static readonly Version[] SupportedUsbIpWin2Versions = [new Version(0, 9, 7, 7), new Version(0, 9, 8, 0), new Version(0, 9, 8, 1)];
 
-    private bool TryGetUnsupportedUsbRuntimeVersion(out string version)
+    private bool TryGetUnsupportedUsbIpWin2Version(out string version)
     {
         version = string.Empty;
         try
@@ -183,7 +183,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             var rawVersion = _engine.GetVariableString("UsbIpWin2Version");
             if (string.IsNullOrWhiteSpace(rawVersion)) return false;
             version = rawVersion.Trim().TrimStart('v');
-            return !Version.TryParse(version, out var parsedVersion) || Array.IndexOf(SupportedUsbRuntimeVersions, parsedVersion) < 0;
+            return !Version.TryParse(version, out var parsedVersion) || Array.IndexOf(SupportedUsbIpWin2Versions, parsedVersion) < 0;
         }
         catch { return false; }
     }
