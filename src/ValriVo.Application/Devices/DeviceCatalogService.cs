@@ -52,7 +52,7 @@ public sealed class DeviceCatalogService(
     public async Task<DeviceDetails?> GetUsbDeviceAsync(string id, CancellationToken cancellationToken)
     {
         var device = (await ListLocalUsbDevicesAsync(cancellationToken))
-            .FirstOrDefault(device => string.Equals(device.Id, id, StringComparison.Ordinal));
+            .FirstOrDefault(item => string.Equals(item.Id, id, StringComparison.Ordinal));
         return device is null
             ? null
             : new DeviceDetails(
