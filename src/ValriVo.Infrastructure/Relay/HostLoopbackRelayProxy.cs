@@ -25,7 +25,7 @@ public static class HostLoopbackRelayProxy
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         using var contenders = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
         var direct = connectDirect is null ? Task.FromResult<DirectPeer?>(null) : connectDirect(contenders.Token);
-        var relayInnerImport = UsbIpImportRequestGuard.ReadAndValidateAsync(relay.Stream, expectedBusId, stop.Token);
+        var relayImport = UsbIpImportRequestGuard.ReadAndValidateAsync(relay.Stream, expectedBusId, stop.Token);
         var directImport = ReadDirectImportAsync(direct, expectedBusId, stop.Token);
         var linkImport = ReadLinkImportAsync(acceptLink, expectedBusId, contenders.Token);
         List<(Task<(Stream Stream, byte[] Frame)> Task, string Path)> arrivals =
@@ -39,8 +39,8 @@ public static class HostLoopbackRelayProxy
         {
             while (arrivals.Count > 0)
             {
-                var first = await Task.WhenAny(arrivals.Select(item => item.Task).Append<Task>(relayInnerImport));
-                if (first == relayInnerImport)
+                var first = await Task.WhenAny(arrivals.Select(item => item.Task).Append<Task>(relayImport));
+                if (first == relayImport)
                 {
                     break;
                 }
@@ -48,7 +48,7 @@ public static class HostLoopbackRelayProxy
                 var completed = arrivals.First(item => item.Task == first);
                 if (completed.Task.IsCompletedSuccessfully)
                 {
-                    _ = relayInnerImport.ContinueWith(
+                    _ = relayImport.ContinueWith(
                         finished =>
                         {
                             _ = finished.Exception;
@@ -99,7 +99,7 @@ public static class HostLoopbackRelayProxy
                     TaskScheduler.Default);
             }
 
-            var importRequest = await relayInnerImport;
+            var importRequest = await relayImport;
             await contenders.CancelAsync();
             onPathChosen?.Invoke("Relay");
             var fallbackTransfer = await BridgeAsync(

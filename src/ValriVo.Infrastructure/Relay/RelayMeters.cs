@@ -55,11 +55,11 @@ public sealed class RelayTurnaroundMeter : IRelayStreamObserver, IRelayStreamWri
 /// </summary>
 public sealed class UsbIpUrbMeter(bool clientSide) : IRelayStreamObserver
 {
-    private const int HeaderSize = 48;
+    private const int HeaderSize = UsbIpOpeningCapture.HeaderSize;
     private readonly object _gate = new();
     private readonly Dictionary<uint, (long At, bool IsIn)> _pending = [];
-    private readonly Side _toProvider = new(clientSide ? 40 : 0, HeaderSize);
-    private readonly Side _toClient = new(0, 8);
+    private readonly Side _toProvider = new(clientSide ? UsbIpImportRequestGuard.FrameSize : 0, HeaderSize);
+    private readonly Side _toClient = new(0, UsbIpOpeningCapture.ImportReplyHeaderSize);
     private int _in, _out, _unlinks;
     private long _bytes;
     private double _totalMs, _maxMs;
@@ -85,12 +85,12 @@ public sealed class UsbIpUrbMeter(bool clientSide) : IRelayStreamObserver
                 bytes = bytes[take..];
                 if ((side.Filled += take) < side.Need) break;
                 side.Filled = 0;
-                if (side.Need == 8)
+                if (side.Need == UsbIpOpeningCapture.ImportReplyHeaderSize)
                 {
                     // 导入应答：8 字节头，成功时后面跟 312 字节设备描述。
                     side.Need = HeaderSize;
                     if (U32(side.Header, 4) != 0) _stopped = "USB 共享服务拒绝了导入";
-                    side.Skip = 312;
+                    side.Skip = UsbIpOpeningCapture.ImportReplyDeviceSize;
                     continue;
                 }
 
@@ -117,16 +117,16 @@ public sealed class UsbIpUrbMeter(bool clientSide) : IRelayStreamObserver
         var command = U32(header, 0);
         var sequence = U32(header, 4);
         var packets = U32(header, 32);
-        var iso = packets is > 0 and <= 1024 ? packets * 16L : 0;
+        var iso = packets is > 0 and <= 1024 ? packets * (long)UsbIpOpeningCapture.IsoDescriptorSize : 0;
         switch (command)
         {
-            case 1:
+            case UsbIpOpeningCapture.CmdSubmit:
                 var isIn = U32(header, 12) == 1;
                 if (_pending.Count >= 1024) _stopped = "没等到回应的请求太多";
                 _pending[sequence] = (Stopwatch.GetTimestamp(), isIn);
                 side.Skip = (isIn ? 0 : U32(header, 24)) + iso;
                 break;
-            case 3:
+            case UsbIpOpeningCapture.RetSubmit:
                 var known = _pending.Remove(sequence, out var pending);
                 side.Skip = (known && pending.IsIn ? U32(header, 24) : 0) + iso;
                 if (!known) break;
@@ -136,10 +136,10 @@ public sealed class UsbIpUrbMeter(bool clientSide) : IRelayStreamObserver
                 _totalMs += ms;
                 _maxMs = Math.Max(_maxMs, ms);
                 break;
-            case 2:
+            case UsbIpOpeningCapture.CmdUnlink:
                 _unlinks++;
                 break;
-            case 4:
+            case UsbIpOpeningCapture.RetUnlink:
                 break;
             default:
                 _stopped = $"出现了不认识的命令 {command:X8}";

@@ -12,14 +12,14 @@ public static class RelayStreamPump
 {
     public static async Task<RelayTransferResult> CopyBidirectionalAsync(
         Stream clientStream,
-        Stream edgeStream,
+        Stream providerStream,
         DateTimeOffset expiresAt,
         TimeProvider? timeProvider = null,
         CancellationToken cancellationToken = default,
         IRelayStreamObserver? observer = null)
     {
         ArgumentNullException.ThrowIfNull(clientStream);
-        ArgumentNullException.ThrowIfNull(edgeStream);
+        ArgumentNullException.ThrowIfNull(providerStream);
         var clock = timeProvider ?? TimeProvider.System;
         var startedAt = clock.GetUtcNow();
         if (expiresAt <= startedAt)
@@ -29,19 +29,19 @@ public static class RelayStreamPump
 
         using var sessionCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         sessionCancellation.CancelAfter(expiresAt - startedAt);
-        var clientToEdge = CopyOneWayAsync(
-            clientStream, edgeStream, RelayStreamDirection.ClientToProvider, observer, sessionCancellation.Token);
-        var edgeToClient = CopyOneWayAsync(
-            edgeStream, clientStream, RelayStreamDirection.ProviderToClient, observer, sessionCancellation.Token);
+        var clientToProvider = CopyOneWayAsync(
+            clientStream, providerStream, RelayStreamDirection.ClientToProvider, observer, sessionCancellation.Token);
+        var providerToClient = CopyOneWayAsync(
+            providerStream, clientStream, RelayStreamDirection.ProviderToClient, observer, sessionCancellation.Token);
 
-        await Task.WhenAny(clientToEdge, edgeToClient);
+        await Task.WhenAny(clientToProvider, providerToClient);
         await sessionCancellation.CancelAsync();
 
-        long firstBytes = 0, secondBytes = 0;
+        long clientToProviderBytes = 0, providerToClientBytes = 0;
         var exceptions = new List<Exception>();
-        try { firstBytes = await clientToEdge; }
+        try { clientToProviderBytes = await clientToProvider; }
         catch (Exception exception) { exceptions.Add(exception); }
-        try { secondBytes = await edgeToClient; }
+        try { providerToClientBytes = await providerToClient; }
         catch (Exception exception) { exceptions.Add(exception); }
 
         // 外部取消属于赢家竞赛的一部分：此时另一路可能已经选择了
@@ -53,8 +53,8 @@ public static class RelayStreamPump
         }
 
         return new RelayTransferResult(
-            firstBytes,
-            secondBytes,
+            clientToProviderBytes,
+            providerToClientBytes,
             startedAt,
             clock.GetUtcNow());
     }

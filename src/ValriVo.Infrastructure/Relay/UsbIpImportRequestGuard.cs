@@ -12,7 +12,7 @@ public sealed record UsbIpImportRequest(string BusId, byte[] Frame);
 /// </summary>
 public static class UsbIpImportRequestGuard
 {
-    private const int FrameSize = 40;
+    internal const int FrameSize = 40;
     private const ushort Version = 0x0111;
     private const ushort OpReqImport = 0x8003;
 

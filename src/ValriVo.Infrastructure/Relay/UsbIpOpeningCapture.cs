@@ -13,16 +13,16 @@ public sealed class UsbIpOpeningCapture : IRelayStreamObserver, IDisposable
     public static readonly UsbIpCaptureLimits ResearchLimits = new(400, TimeSpan.FromMinutes(5), 256);
     public static readonly UsbIpCaptureLimits SampleLimits = new(64, TimeSpan.FromSeconds(8), 256);
 
-    private const int HeaderSize = 48;
-    private const int ImportReplyHeaderSize = 8;
-    private const int ImportReplyDeviceSize = 312;
-    private const int IsoDescriptorSize = 16;
+    internal const int HeaderSize = 48;
+    internal const int ImportReplyHeaderSize = 8;
+    internal const int ImportReplyDeviceSize = 312;
+    internal const int IsoDescriptorSize = 16;
     private const int MaxPending = 256;
 
-    private const uint CmdSubmit = 1;
-    private const uint CmdUnlink = 2;
-    private const uint RetSubmit = 3;
-    private const uint RetUnlink = 4;
+    internal const uint CmdSubmit = 1;
+    internal const uint CmdUnlink = 2;
+    internal const uint RetSubmit = 3;
+    internal const uint RetUnlink = 4;
 
     private readonly IUsbIpCaptureSink _sink;
     private readonly UsbIpCaptureLimits _limits;
@@ -224,7 +224,7 @@ public sealed class UsbIpOpeningCapture : IRelayStreamObserver, IDisposable
             return;
         }
 
-        var device = data.AsSpan(8);
+        var device = data.AsSpan(ImportReplyHeaderSize);
         _importReplyRead = true;
         _importReply.Clear();
         _startedAt = _time.GetTimestamp();
@@ -317,7 +317,7 @@ public sealed class UsbIpOpeningCapture : IRelayStreamObserver, IDisposable
 
     private static uint IsoBytes(uint packets)
     {
-        return packets is 0 or > 1024 ? 0 : packets * (uint)IsoDescriptorSize;
+        return packets is 0 or > 1024 ? 0 : packets * IsoDescriptorSize;
     }
 
     private static uint U32(byte[] buffer, int offset)
@@ -499,7 +499,7 @@ public sealed class UsbIpCaptureMemorySink(
     }
 }
 
-/// <summary>把数据流交给几个观察者。一个炸了不影响另一个，也不影响转发（ADR-0047）。</summary>
+/// <summary>把数据流交给几个观察者。一个炸了不影响另一个，也不影响转发。</summary>
 public sealed class RelayStreamObservers(params IRelayStreamObserver[] observers)
     : IRelayStreamObserver, IRelayStreamWriteObserver
 {
@@ -517,7 +517,7 @@ public sealed class RelayStreamObservers(params IRelayStreamObserver[] observers
         }
     }
 
-    /// <summary>写本身的耗时（ADR-0044，传输功能 D）。旁观者各自炸了都不影响转发。</summary>
+    /// <summary>写本身的耗时。旁观者各自炸了都不影响转发。</summary>
     public void ObserveWrite(RelayStreamDirection direction, long startedAt)
     {
         foreach (var observer in observers)
