@@ -60,14 +60,14 @@ public class Program
 
         if (desktopSessionToken is not null)
         {
-            builder.Services.AddSingleton(_ =>
-                new LocalSettings(dataDirectory, _.GetRequiredService<Microsoft.Extensions.Logging.ILogger<LocalSettings>>()));
+            builder.Services.AddSingleton(services =>
+                new LocalSettings(dataDirectory, services.GetRequiredService<ILogger<LocalSettings>>()));
             builder.Services.AddSingleton<AutoStart>();
-            builder.Services.AddSingleton<UpdateService>(_ =>
+            builder.Services.AddSingleton<UpdateService>(services =>
                 new UpdateService(
-                    _.GetRequiredService<RemoteServiceOptions>(),
+                    services.GetRequiredService<RemoteServiceOptions>(),
                     dataDirectory,
-                    _.GetRequiredService<Microsoft.Extensions.Logging.ILogger<UpdateService>>()));
+                    services.GetRequiredService<ILogger<UpdateService>>()));
             builder.Services.AddHostedService<UpdateChecker>();
             builder.Services.AddHostedService<RequestWatcher>();
 
@@ -78,10 +78,10 @@ public class Program
         }
 
         builder.Services.AddSingleton<RemoteAccountService>();
-        builder.Services.AddSingleton(_ => new DirectConnector(
-            _.GetRequiredService<RemoteAccountService>(),
-            _.GetRequiredService<ILogger<DirectConnector>>())
-        { ExtraCandidate = sessionId => _.GetService<LinkSidecar>()?.CandidateFor(sessionId) });
+        builder.Services.AddSingleton(services => new DirectConnector(
+            services.GetRequiredService<RemoteAccountService>(),
+            services.GetRequiredService<ILogger<DirectConnector>>())
+        { ExtraCandidate = sessionId => services.GetService<LinkSidecar>()?.CandidateFor(sessionId) });
 
         if (desktopSessionToken is not null && OperatingSystem.IsWindows())
         {
@@ -102,23 +102,23 @@ public class Program
             builder.Services.AddSingleton(new HostUsbIdentityCache(
                 Path.Combine(dataDirectory, "host-usb-identity.json")));
             builder.Services.AddSingleton<HostUsbIdentityResolver>();
-            builder.Services.AddSingleton(_ => new LinkSidecar(
-                _.GetRequiredService<RemoteAccountService>(), dataDirectory,
-                _.GetRequiredService<ILogger<LinkSidecar>>()));
+            builder.Services.AddSingleton(services => new LinkSidecar(
+                services.GetRequiredService<RemoteAccountService>(), dataDirectory,
+                services.GetRequiredService<ILogger<LinkSidecar>>()));
             builder.Services.AddHostedService<LinkWarmup>();
             builder.Services.AddHostedService<HostHeartbeatWorker>();
-            builder.Services.AddSingleton(_ =>
+            builder.Services.AddSingleton(services =>
             {
-                var remoteAccounts = _.GetRequiredService<RemoteAccountService>();
-                var directConnector = _.GetRequiredService<DirectConnector>();
-                var localSettings = _.GetRequiredService<LocalSettings>();
+                var remoteAccounts = services.GetRequiredService<RemoteAccountService>();
+                var directConnector = services.GetRequiredService<DirectConnector>();
+                var localSettings = services.GetRequiredService<LocalSettings>();
                 return new HostRelaySessions(
-                    _.GetRequiredService<UsbKeyTakeover>(),
-                    _.GetRequiredService<ILogger<HostRelaySessions>>())
+                    services.GetRequiredService<UsbKeyTakeover>(),
+                    services.GetRequiredService<ILogger<HostRelaySessions>>())
                 {
                     DataDirectory = dataDirectory,
-                    UploadSample = _.GetRequiredService<HostServerClient>().UploadSampleAsync,
-                    AppVersion = typeof(Program).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+                    UploadSample = services.GetRequiredService<HostServerClient>().UploadSampleAsync,
+                    AppVersion = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                         ?.InformationalVersion.Split('+')[0] ?? "unknown",
                     // 只有本机设置里偏好直连时才尝试直连。
                     AcceptLink = (work, cancellationToken) =>
@@ -126,7 +126,7 @@ public class Program
                         var account = work.Direct is not null && localSettings.PreferDirect
                             ? remoteAccounts.DeviceAccount : null;
                         return account is null ? Task.FromResult<Stream?>(null)
-                            : _.GetRequiredService<LinkSidecar>().AcceptAsync(account, work, cancellationToken);
+                            : services.GetRequiredService<LinkSidecar>().AcceptAsync(account, work, cancellationToken);
                     },
                     ConnectDirect = (work, cancellationToken) =>
                     {
@@ -140,25 +140,25 @@ public class Program
             builder.Services.AddHostedService<HostWorkWorker>();
 
             builder.Services.AddSingleton<IUsbipClientCli, UsbipClientCli>();
-            builder.Services.AddSingleton(_ =>
+            builder.Services.AddSingleton(services =>
             {
-                var directConnector = _.GetRequiredService<DirectConnector>();
+                var directConnector = services.GetRequiredService<DirectConnector>();
                 return new ValriVo.Web.Client.ClientConnectionService(
-                    _.GetRequiredService<RemoteAccountService>(),
-                    _.GetRequiredService<IUsbipClientCli>(),
-                    _.GetRequiredService<ILogger<ValriVo.Web.Client.ClientConnectionService>>())
+                    services.GetRequiredService<RemoteAccountService>(),
+                    services.GetRequiredService<IUsbipClientCli>(),
+                    services.GetRequiredService<ILogger<ValriVo.Web.Client.ClientConnectionService>>())
                 {
                     ConnectLink = async (account, ticket, cancellationToken) =>
                     {
-                        var accounts = _.GetRequiredService<RemoteAccountService>();
-                        var candidates = await accounts.SendOptionalAsync<global::ValriVo.Contracts.DirectCandidates>(
+                        var accounts = services.GetRequiredService<RemoteAccountService>();
+                        var candidates = await accounts.SendOptionalAsync<ValriVo.Contracts.DirectCandidates>(
                             account, HttpMethod.Get,
                             $"api/sessions/{ticket.Session.Id:D}/direct/candidates",
                             timeout: TimeSpan.FromSeconds(8), cancellationToken: cancellationToken);
-                        return await _.GetRequiredService<LinkSidecar>().ConnectAsync(account, ticket, candidates?.Candidates, cancellationToken);
+                        return await services.GetRequiredService<LinkSidecar>().ConnectAsync(account, ticket, candidates?.Candidates, cancellationToken);
                     },
                     LinkIsDirect = (sessionId, cancellationToken) =>
-                        _.GetRequiredService<LinkSidecar>().IsSessionDirectAsync(sessionId, cancellationToken),
+                        services.GetRequiredService<LinkSidecar>().IsSessionDirectAsync(sessionId, cancellationToken),
                     ConnectDirect = (account, ticket, giveUpAfter, cancellationToken) =>
                         directConnector.ConnectAsync(account, ticket.Session.Id, ticket.Direct, false, giveUpAfter, cancellationToken),
                 };
@@ -200,7 +200,7 @@ public class Program
                     return;
                 }
 
-                if (!ValriVo.Web.Security.DesktopSessionSecurity.IsAuthorized(context.Request, desktopSessionToken))
+                if (!DesktopSessionSecurity.IsAuthorized(context.Request, desktopSessionToken))
                 {
                     context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                     return;
@@ -244,19 +244,16 @@ public class Program
 
         app.MapGet("/api/inventory", async (IDeviceCatalogService devices, CancellationToken cancellationToken) =>
         {
-            var view = await devices.GetInventoryAsync(cancellationToken);
-            return Results.Ok(view);
+            return Results.Ok(await devices.GetInventoryAsync(cancellationToken));
         });
         app.MapGet("/api/inventory/status", async (IDeviceCatalogService devices, CancellationToken cancellationToken) =>
         {
-            var status = await devices.GetInventoryStatusAsync(cancellationToken);
-            return Results.Ok(status);
+            return Results.Ok(await devices.GetInventoryStatusAsync(cancellationToken));
         });
 
         app.MapGet("/api/devices", async (IDeviceCatalogService devices, CancellationToken cancellationToken) =>
         {
-            var list = await devices.ListLocalUsbDevicesAsync(cancellationToken);
-            return Results.Ok(list);
+            return Results.Ok(await devices.ListLocalUsbDevicesAsync(cancellationToken));
         });
         app.MapGet("/api/devices/{id}", async (string id, IDeviceCatalogService devices, CancellationToken cancellationToken) =>
         {
@@ -264,17 +261,17 @@ public class Program
             return detail is null ? Results.NotFound() : Results.Ok(detail);
         });
 
-        ValriVo.Web.Remote.RemoteEndpoints.MapRemoteAccountEndpoints(app);
+        RemoteEndpoints.MapRemoteAccountEndpoints(app);
 
-        ValriVo.Web.Remote.PersonalEndpoints.MapPersonalEndpoints(app);
+        PersonalEndpoints.MapPersonalEndpoints(app);
 
-        ValriVo.Web.Local.LocalUsbEndpoints.MapLocalUsbEndpoints(app);
+        LocalUsbEndpoints.MapLocalUsbEndpoints(app);
 
-        ValriVo.Web.Local.LocalComponentEndpoints.MapLocalComponentEndpoints(app);
+        LocalComponentEndpoints.MapLocalComponentEndpoints(app);
 
-        ValriVo.Web.Local.LocalSettingsEndpoints.MapLocalSettingsEndpoints(app);
+        LocalSettingsEndpoints.MapLocalSettingsEndpoints(app);
 
-        ValriVo.Web.Local.UpdateEndpoints.MapUpdateEndpoints(app);
+        UpdateEndpoints.MapUpdateEndpoints(app);
 
         ValriVo.Web.Diagnostics.DiagnosticEndpoints.MapDiagnosticEndpoints(app);
 
@@ -302,7 +299,7 @@ public class Program
                 "无界CA 本机服务已启动 Version={Version} OS={OS}",
                 typeof(Program).Assembly.GetName().Version,
                 System.Runtime.InteropServices.RuntimeInformation.OSDescription);
-            // 送给仆人地址和实例号；STDOUT 只写这一行契约。
+            // 交给桌面宿主：地址和实例号；STDOUT 只写这一行契约。
             Console.Out.WriteLine("VALRIVO_READY " + System.Text.Json.JsonSerializer.Serialize(
                 new { baseUrl = loopbackAddress, instanceId = desktopInstanceId, loopbackOnly = true }));
             Console.Out.Flush();
