@@ -13,7 +13,7 @@ using ValriVo.Web.Remote;
 
 namespace ValriVo.Tests;
 
-/// <summary>任务 9（连同 10、11）：两台“电脑”按 Program.cs 的 Windows 组装，一台共享证书锁，另一台把它接进来再还回去。</summary>
+/// <summary>两台“电脑”按 Program.cs 的 Windows 组装，一台共享证书锁，另一台把它接进来再还回去。</summary>
 [Collection(UsbStandInCollection.Name)]
 public class RemoteUsbEndToEndTests(RemoteServiceFixture service)
 {
@@ -65,7 +65,7 @@ public class RemoteUsbEndToEndTests(RemoteServiceFixture service)
 
     private static string Machine(IServiceProvider pc) => pc.GetRequiredService<DeviceStateStore>().Current.MachineCode;
 
-    private static string SignIn(IServiceProvider pc, LoginResult login) => pc.GetRequiredService<RemoteAccountService>().SignIn(login).Session.Token;
+    private static string SignIn(IServiceProvider pc, LoginResult login) => pc.GetRequiredService<RemoteAccountService>().SignIn(login).Login.Token;
 
     private static async Task<T> Until<T>(Func<Task<T?>> attempt) where T : class
     {

@@ -18,7 +18,7 @@ namespace ValriVo.Web.Client;
 public sealed class ClientConnectionService : IAsyncDisposable {
     private readonly RemoteAccountService remote;
     private readonly IUsbipClientCli usbip;
-    private readonly Microsoft.Extensions.Logging.ILogger<ClientConnectionService> logger;
+    private readonly ILogger<ClientConnectionService> logger;
     private readonly ConcurrentDictionary<Guid, Connection> _connections = new();
     private readonly ConcurrentDictionary<int, Guid> _proxyPorts = new();
     private static readonly TimeSpan HostReadyTimeout = TimeSpan.FromSeconds(100);
@@ -27,7 +27,7 @@ public sealed class ClientConnectionService : IAsyncDisposable {
     public ClientConnectionService(
         RemoteAccountService remote,
         IUsbipClientCli usbip,
-        Microsoft.Extensions.Logging.ILogger<ClientConnectionService> logger) {
+        ILogger<ClientConnectionService> logger) {
         this.remote = remote;
         this.usbip = usbip;
         this.logger = logger;
@@ -178,9 +178,9 @@ public sealed class ClientConnectionService : IAsyncDisposable {
                     await transfer;
                 } catch (Exception) {
                 }
-                string? pathSummary = turnaround.Summary();
-                if (pathSummary is not null) {
-                    logger.LogInformation("远程 USB 收发统计 Session={SessionId} 通路={Path} {Summary}", sessionId, path, pathSummary);
+                string? turnaroundSummary = turnaround.Summary();
+                if (turnaroundSummary is not null) {
+                    logger.LogInformation("远程 USB 收发统计 Session={SessionId} 通路={Path} {Summary}", sessionId, path, turnaroundSummary);
                 }
                 logger.LogInformation("远程 USB 分层性能 Session={SessionId} 通路={Path} {Summary}", sessionId, path, urbMeter.Summary());
                 if (error is not null) {
@@ -294,8 +294,8 @@ public sealed class ClientConnectionService : IAsyncDisposable {
 
     private static string FailureMessage(Exception exception) => exception switch {
         RemoteServiceException { Code: "host_relay_start_pending" } => "对方电脑暂时没有准备好设备，请稍后再试。",
-        RemoteServiceException remote => remote.Message,
-        UsbipdCommandException usbip => usbip.Message,
+        RemoteServiceException remoteError => remoteError.Message,
+        UsbipdCommandException usbipError => usbipError.Message,
         _ => "连接没有完成，请稍后再试。"
     };
 

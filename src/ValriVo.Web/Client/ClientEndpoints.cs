@@ -15,9 +15,9 @@ public static class ClientEndpoints
         group.MapPost("",(Guid id,HttpContext context,RemoteAccountService remote)=>{
             var service=context.RequestServices.GetService<ClientConnectionService>();
             if(service is null)return Results.NotFound();
-            var user=remote.Find(RemoteEndpoints.ReadKey(context));
-            if(user is null)return Results.Json(new{code="login_required",message="请先登录。"},statusCode:401);
-            return Results.Ok(service.Start(user,id));
+            var account=remote.Find(RemoteEndpoints.ReadKey(context));
+            if(account is null)return Results.Json(new{code="login_required",message="请先登录。"},statusCode:StatusCodes.Status401Unauthorized);
+            return Results.Ok(service.Start(account,id));
         });
         group.MapGet("",(Guid id,HttpContext context)=>{
             var service=context.RequestServices.GetService<ClientConnectionService>();

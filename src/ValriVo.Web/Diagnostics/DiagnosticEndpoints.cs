@@ -33,7 +33,7 @@ public static class DiagnosticEndpoints
             .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
             .InformationalVersion.Split('+')[0] ?? "0.0.0";
 
-    public static void MapDiagnosticEndpoints(this Microsoft.AspNetCore.Routing.IEndpointRouteBuilder app)
+    public static void MapDiagnosticEndpoints(this IEndpointRouteBuilder app)
     {
         app.MapPost("/api/local/diagnostics/export", async (
             IServiceProvider services,
@@ -55,7 +55,7 @@ public static class DiagnosticEndpoints
                 var preferred = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 var onDesktop = !string.IsNullOrEmpty(preferred) && Directory.Exists(preferred);
                 var folder = onDesktop
-                    ? preferred!
+                    ? preferred
                     : Path.Combine(Path.GetDirectoryName(log.Directory)!, "exports");
                 var zip = Save(log, summary, services.GetRequiredService<TimeProvider>(), folder);
 
@@ -218,13 +218,13 @@ public static class DiagnosticEndpoints
 
         await SectionAsync(text, "服务端记录的共享", async () =>
         {
-            var identity = remote.DeviceAccount;
-            if (identity is null)
+            var account = remote.DeviceAccount;
+            if (account is null)
             {
                 return "没有登录。";
             }
 
-            var shares = await remote.SendAsync<List<ShareDto>>(identity, HttpMethod.Get, "api/shares", null, cancellationToken);
+            var shares = await remote.SendAsync<List<ShareDto>>(account, HttpMethod.Get, "api/shares", null, cancellationToken);
             return Lines(shares.Select(item =>
                 $"{item.DisplayName} 共享码={item.ShareCode} 设备名={item.Product} {item.Vid}:{item.Pid} 序列号={item.SerialNumberMasked} " +
                 $"在线={item.IsOnline} 已开放={item.ShareEnabled} 待起名={item.RequiresName} 有密码={item.HasPassword} " +

@@ -11,7 +11,7 @@ public sealed class HostServerClient(RemoteAccountService remote)
     public bool SignedIn => remote.DeviceAccount is not null;
 
     private RemoteAccount Account =>
-        remote.DeviceAccount ?? throw new RemoteServiceException(401, "not_signed_in", "这台电脑还没有登录。");
+        remote.DeviceAccount ?? throw new RemoteServiceException(StatusCodes.Status401Unauthorized, "not_signed_in", "这台电脑还没有登录。");
 
     public Task<HeartbeatResult> HeartbeatAsync(HeartbeatRequest request, CancellationToken cancellationToken) =>
         remote.SendAsync<HeartbeatResult>(Account, HttpMethod.Post, "api/host/heartbeat", request, cancellationToken);

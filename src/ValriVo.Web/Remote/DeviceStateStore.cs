@@ -3,9 +3,9 @@ using System.Text.Json;
 
 namespace ValriVo.Web.Remote;
 
-/// <summary>Device identity + saved login; the machine code survives restart.</summary>
 public sealed record SavedLogin(string Token, Guid UserId, Guid DeviceId, string? DisplayName, Uri ServerBaseUrl);
 
+/// <summary>Device identity + saved login; the machine code survives restart.</summary>
 public sealed record DeviceState(string MachineCode, SavedLogin? Login);
 
 public sealed class DeviceStateStore

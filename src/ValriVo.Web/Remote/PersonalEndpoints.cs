@@ -23,10 +23,10 @@ public static class PersonalEndpoints
         group.MapGet("/overview", async (HttpContext context, RemoteAccountService remote, CancellationToken ct) => await WithAccount(context, remote, async account =>
         {
             var shares = await remote.SendAsync<List<ShareDto>>(account, HttpMethod.Get, "api/shares", null, ct);
-            var deviceId = account.Session.DeviceId;
+            var deviceId = account.Login.DeviceId;
             return new
             {
-                displayName = account.Session.DisplayName,
+                displayName = account.Login.DisplayName,
                 items = shares.Select(share => MapShare(share, share.DeviceId == Guid.Empty ? share.IsOnline : share.DeviceId == deviceId))
             };
         }));
@@ -48,7 +48,7 @@ public static class PersonalEndpoints
         {
             if (string.IsNullOrEmpty(input.Password) || string.IsNullOrWhiteSpace(input.Code))
             {
-                throw new RemoteServiceException(400, "password_code_required", "请输入新密码和短信验证码。");
+                throw new RemoteServiceException(StatusCodes.Status400BadRequest, "password_code_required", "请输入新密码和短信验证码。");
             }
             await remote.SendOptionalAsync<object>(account, HttpMethod.Put, "api/account/password",
                 new SetPasswordRequest(input.Password, input.Code.Trim()), RemoteAccountService.RequestTimeout, ct);
@@ -88,7 +88,7 @@ public static class PersonalEndpoints
         group.MapGet("/requests", async (HttpContext context, RemoteAccountService remote, CancellationToken ct) => await WithAccount(context, remote, async account =>
         {
             var requests = await remote.SendAsync<List<RequestDto>>(account, HttpMethod.Get, "api/requests", null, ct);
-            var me = account.Session.UserId;
+            var me = account.Login.UserId;
             return new
             {
                 incoming = requests.Where(item => item.OwnerUserId == me && item.RequesterUserId != me).Select(MapRequest),
@@ -99,15 +99,15 @@ public static class PersonalEndpoints
             await WithAccount(context, remote, async account =>
             {
                 var requests = await remote.SendAsync<List<RequestDto>>(account, HttpMethod.Get, "api/requests", null, ct);
-                var item = requests.FirstOrDefault(i => i.Id == id) ?? throw new RemoteServiceException(404, "request_not_found", "没有找到这条申请。");
-                return new { request = MapRequest(item), incoming = item.OwnerUserId == account.Session.UserId };
+                var item = requests.FirstOrDefault(i => i.Id == id) ?? throw new RemoteServiceException(StatusCodes.Status404NotFound, "request_not_found", "没有找到这条申请。");
+                return new { request = MapRequest(item), incoming = item.OwnerUserId == account.Login.UserId };
             }));
         group.MapPost("/requests/{id:guid}/{decision}", async (Guid id, string decision, ReasonInput? input, HttpContext context, RemoteAccountService remote, CancellationToken ct) =>
             await WithAccount(context, remote, async account =>
             {
                 if (!Decisions.Contains(decision))
                 {
-                    throw new RemoteServiceException(404, "unknown_action", "不支持这个操作。");
+                    throw new RemoteServiceException(StatusCodes.Status404NotFound, "unknown_action", "不支持这个操作。");
                 }
                 var result = await remote.SendAsync<RequestDto>(account, HttpMethod.Post, $"api/requests/{id:D}/{decision}", new ReasonRequest(input?.Reason), ct);
                 return new { id = result.Id, state = result.State, sessionId = result.SessionId };
@@ -116,7 +116,7 @@ public static class PersonalEndpoints
         {
             var sessions = await remote.SendAsync<List<SessionDto>>(account, HttpMethod.Get, "api/sessions", null, ct);
             var connections = context.RequestServices.GetService<ValriVo.Web.Client.ClientConnectionService>();
-            return sessions.Where(item => item.RequesterUserId == account.Session.UserId &&
+            return sessions.Where(item => item.RequesterUserId == account.Login.UserId &&
                 item.State is "Reserved" or "Connecting" or "InUse")
                 .Select(item => new
                 {
@@ -131,7 +131,7 @@ public static class PersonalEndpoints
         group.MapGet("/sessions/{id:guid}", async (Guid id, HttpContext context, RemoteAccountService remote, CancellationToken ct) =>
             await WithAccount(context, remote, async account => MapSession(await remote.SendAsync<SessionDto>(account, HttpMethod.Get, $"api/sessions/{id:D}", null, ct))));
         group.MapPost("/sessions/{id:guid}/release", async (Guid id, HttpContext context, RemoteAccountService remote, CancellationToken ct) =>
-            await WithAccount<object>(context, remote, async account =>
+            await WithAccount(context, remote, async account =>
             {
                 var clientConnections = context.RequestServices.GetService<ValriVo.Web.Client.ClientConnectionService>();
                 if (clientConnections is not null)

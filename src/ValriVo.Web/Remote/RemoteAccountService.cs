@@ -17,7 +17,7 @@ public sealed class RemoteServiceOptions
 }
 
 /// <summary>一个已登录的账号；<see cref="Key"/> 是浏览器手里的钥匙。</summary>
-public sealed record RemoteAccount(string Key, SavedLogin Session);
+public sealed record RemoteAccount(string Key, SavedLogin Login);
 
 public sealed class RemoteServiceException(int statusCode, string code, string message) : Exception(message)
 {
@@ -79,16 +79,16 @@ public sealed class RemoteAccountService(RemoteServiceOptions options, DeviceSta
 
     public async Task<T> SendAsync<T>(RemoteAccount account, HttpMethod method, string path, object? body, CancellationToken cancellationToken) =>
         await SendOptionalAsync<T>(account, method, path, body, null, cancellationToken)
-        ?? throw new RemoteServiceException(502, "empty_response", "服务没有返回内容，请稍后再试。");
+        ?? throw new RemoteServiceException(StatusCodes.Status502BadGateway, "empty_response", "服务没有返回内容，请稍后再试。");
 
     public Task<T?> SendOptionalAsync<T>(RemoteAccount account, HttpMethod method, string path, object? body = null,
         TimeSpan? timeout = null, CancellationToken cancellationToken = default) =>
-        SendCoreAsync<T>(account.Session.Token, method, path, body, timeout, cancellationToken);
+        SendCoreAsync<T>(account.Login.Token, method, path, body, timeout, cancellationToken);
 
     /// <summary>登录之前的调用（发验证码、登录）不带令牌。</summary>
     public async Task<T> SendAnonymousAsync<T>(string path, object body, CancellationToken cancellationToken) =>
         await SendCoreAsync<T>(null, HttpMethod.Post, path, body, null, cancellationToken)
-        ?? throw new RemoteServiceException(502, "empty_response", "服务没有返回内容，请稍后再试。");
+        ?? throw new RemoteServiceException(StatusCodes.Status502BadGateway, "empty_response", "服务没有返回内容，请稍后再试。");
 
     private async Task<T?> SendCoreAsync<T>(string? token, HttpMethod method, string path, object? body, TimeSpan? timeout,
         CancellationToken cancellationToken)

@@ -36,7 +36,7 @@ public static class RemoteEndpoints
             return Results.Ok(new { signedIn = false });
         });
         group.MapGet("/me", (HttpContext context, RemoteAccountService remote) => remote.Find(ReadKey(context)) is { } account
-            ? Results.Ok(new { signedIn = true, displayName = account.Session.DisplayName })
+            ? Results.Ok(new { signedIn = true, displayName = account.Login.DisplayName })
             : Results.Ok(new { signedIn = false, displayName = (string?)null }));
         return app;
     }
@@ -65,13 +65,13 @@ public static class RemoteEndpoints
         var account = remote.SignIn(await remote.SendAnonymousAsync<LoginResult>(path, request, ct));
         context.Response.Cookies.Append(KeyCookie, account.Key,
             new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Strict, IsEssential = true });
-        return new { signedIn = true, displayName = account.Session.DisplayName };
+        return new { signedIn = true, displayName = account.Login.DisplayName };
     }
 
     /// <summary>手机号不对就不去打扰服务。</summary>
     private static string Phone(string? value) => PhoneNumbers.TryNormalize(value, out var normalized)
         ? normalized
-        : throw new RemoteServiceException(400, "phone_invalid", "手机号格式不对，请重新输入。");
+        : throw new RemoteServiceException(StatusCodes.Status400BadRequest, "phone_invalid", "手机号格式不对，请重新输入。");
 
     private static DeviceInfo Device(DeviceStateStore store) =>
         new(store.Current.MachineCode, Environment.MachineName, RuntimeInformation.OSDescription);

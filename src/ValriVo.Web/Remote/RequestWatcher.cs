@@ -17,7 +17,7 @@ public sealed class RequestWatcher(RemoteAccountService remote, ILogger<RequestW
                 try
                 {
                     var waiting = (await remote.SendAsync<List<RequestDto>>(account, HttpMethod.Get, "api/requests", null, stoppingToken))
-                        .Where(item => item.State == "PendingOwnerApproval" && item.OwnerUserId == account.Session.UserId)
+                        .Where(item => item.State == "PendingOwnerApproval" && item.OwnerUserId == account.Login.UserId)
                         .ToList();
                     foreach (var item in waiting.Where(item => _seen.Add(item.Id)))
                     {
