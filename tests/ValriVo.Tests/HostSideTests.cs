@@ -16,7 +16,7 @@ using ValriVo.Windows.Usb.Identity;
 
 namespace ValriVo.Tests;
 
-/// <summary>主机这一侧（任务 10、11、12）：心跳、服务一次会话、备用通道，按 Program.cs 的组装对着替身跑。</summary>
+/// <summary>主机这一侧：心跳、服务一次会话、备用通道，按 Program.cs 的组装对着替身跑。</summary>
 [Collection(UsbStandInCollection.Name)]
 public sealed class HostSideTests(RemoteServiceFixture service, UsbStandInFixture usb) : IDisposable
 {

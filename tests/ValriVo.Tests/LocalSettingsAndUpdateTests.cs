@@ -32,10 +32,10 @@ public sealed class LocalSettingsAndUpdateTests(RemoteServiceFixture service) : 
         {
             builder.Services.AddSingleton<WindowsUsbIpdReadOnlyProbe>();
             builder.Services.AddSingleton<IUsbipdCli, UsbipdCli>();
-            builder.Services.AddSingleton(_ => new LocalSettings(data, _.GetRequiredService<ILogger<LocalSettings>>()));
+            builder.Services.AddSingleton(services => new LocalSettings(data, services.GetRequiredService<ILogger<LocalSettings>>()));
             builder.Services.AddSingleton<AutoStart>();
-            builder.Services.AddSingleton(_ => new UpdateService(
-                _.GetRequiredService<RemoteServiceOptions>(), data, _.GetRequiredService<ILogger<UpdateService>>()));
+            builder.Services.AddSingleton(services => new UpdateService(
+                services.GetRequiredService<RemoteServiceOptions>(), data, services.GetRequiredService<ILogger<UpdateService>>()));
         }
 
         var app = builder.Build();

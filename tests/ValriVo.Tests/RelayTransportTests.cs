@@ -10,7 +10,7 @@ using ValriVo.Tests.Support;
 
 namespace ValriVo.Tests;
 
-/// <summary>任务 9、11、12 的传输：替身的 WebSocket 中转，和本机上两个直连端。</summary>
+/// <summary>远程 USB 的传输：替身的 WebSocket 中转，和本机上两个直连端。</summary>
 [Collection(RemoteServiceCollection.Name)]
 public sealed class RelayTransportTests(RemoteServiceFixture service)
 {

@@ -24,10 +24,10 @@ public static class WindowsDesktopServices
         .AddSingleton<UsbKeyTakeover>()
         .AddSingleton(new RemoteServiceOptions { ServerBaseUrl = serviceUrl, SingleUser = true })
         .AddSingleton(new DeviceStateStore(folder))
-        .AddSingleton(_ => new LocalSettings(folder, Get<ILogger<LocalSettings>>(_)))
+        .AddSingleton(services => new LocalSettings(folder, Get<ILogger<LocalSettings>>(services)))
         .AddSingleton<RemoteAccountService>()
-        .AddSingleton(_ => new DirectConnector(Get<RemoteAccountService>(_), Get<ILogger<DirectConnector>>(_))
-            { ExtraCandidate = sessionId => _.GetService<LinkSidecar>()?.CandidateFor(sessionId) })
+        .AddSingleton(services => new DirectConnector(Get<RemoteAccountService>(services), Get<ILogger<DirectConnector>>(services))
+            { ExtraCandidate = sessionId => services.GetService<LinkSidecar>()?.CandidateFor(sessionId) })
         .AddSingleton<HostServerClient>()
         .AddSingleton(new WindowsTokenIdentityOptions())
         .AddSingleton<IWindowsTokenMiddlewareDiscovery, WindowsTokenMiddlewareDiscovery>()
@@ -38,37 +38,37 @@ public static class WindowsDesktopServices
         .AddSingleton<IWindowsTokenIdentityProvider, CompositeWindowsTokenIdentityProvider>()
         .AddSingleton(new HostUsbIdentityCache(Path.Combine(folder, "host-usb-identity.json")))
         .AddSingleton<HostUsbIdentityResolver>()
-        .AddSingleton(_ => new LinkSidecar(Get<RemoteAccountService>(_), folder, Get<ILogger<LinkSidecar>>(_)))
+        .AddSingleton(services => new LinkSidecar(Get<RemoteAccountService>(services), folder, Get<ILogger<LinkSidecar>>(services)))
         .AddHostedService<LinkWarmup>()
         .AddHostedService<HostHeartbeatWorker>()
-        .AddSingleton(_ =>
+        .AddSingleton(services =>
         {
-            var (accounts, settings) = (Get<RemoteAccountService>(_), Get<LocalSettings>(_));
-            return new HostRelaySessions(Get<UsbKeyTakeover>(_), Get<ILogger<HostRelaySessions>>(_))
+            var (accounts, settings) = (Get<RemoteAccountService>(services), Get<LocalSettings>(services));
+            return new HostRelaySessions(Get<UsbKeyTakeover>(services), Get<ILogger<HostRelaySessions>>(services))
             {
                 DataDirectory = folder,
-                UploadSample = Get<HostServerClient>(_).UploadSampleAsync,
+                UploadSample = Get<HostServerClient>(services).UploadSampleAsync,
                 AppVersion = "test",
                 AcceptLink = (work, token) => work.Direct is not null && settings.PreferDirect && accounts.DeviceAccount is { } account
-                    ? Get<LinkSidecar>(_).AcceptAsync(account, work, token) : Task.FromResult<Stream?>(null),
+                    ? Get<LinkSidecar>(services).AcceptAsync(account, work, token) : Task.FromResult<Stream?>(null),
                 ConnectDirect = (work, token) => settings.PreferDirect && accounts.DeviceAccount is { } account
-                    ? Get<DirectConnector>(_).ConnectAsync(account, work.SessionId, work.Direct!, true, cancellationToken: token)
+                    ? Get<DirectConnector>(services).ConnectAsync(account, work.SessionId, work.Direct!, true, cancellationToken: token)
                     : Task.FromResult<DirectPeer?>(null),
             };
         })
         .AddHostedService<HostWorkWorker>()
         .AddSingleton<IUsbipClientCli, UsbipClientCli>()
-        .AddSingleton(_ => new ClientConnectionService(Get<RemoteAccountService>(_), Get<IUsbipClientCli>(_), Get<ILogger<ClientConnectionService>>(_))
+        .AddSingleton(services => new ClientConnectionService(Get<RemoteAccountService>(services), Get<IUsbipClientCli>(services), Get<ILogger<ClientConnectionService>>(services))
         {
             ConnectLink = async (account, ticket, token) =>
             {
-                var candidates = await Get<RemoteAccountService>(_).SendOptionalAsync<ValriVo.Contracts.DirectCandidates>(account, HttpMethod.Get,
+                var candidates = await Get<RemoteAccountService>(services).SendOptionalAsync<ValriVo.Contracts.DirectCandidates>(account, HttpMethod.Get,
                     $"api/sessions/{ticket.Session.Id:D}/direct/candidates", timeout: TimeSpan.FromSeconds(8), cancellationToken: token);
-                return (await Get<LinkSidecar>(_).ConnectAsync(account, ticket, candidates?.Candidates, token))!;
+                return (await Get<LinkSidecar>(services).ConnectAsync(account, ticket, candidates?.Candidates, token))!;
             },
-            LinkIsDirect = (sessionId, token) => Get<LinkSidecar>(_).IsSessionDirectAsync(sessionId, token),
+            LinkIsDirect = (sessionId, token) => Get<LinkSidecar>(services).IsSessionDirectAsync(sessionId, token),
             ConnectDirect = (account, ticket, giveUpAfter, token) =>
-                Get<DirectConnector>(_).ConnectAsync(account, ticket.Session.Id, ticket.Direct!, false, giveUpAfter, token),
+                Get<DirectConnector>(services).ConnectAsync(account, ticket.Session.Id, ticket.Direct!, false, giveUpAfter, token),
         });
 
     private static T Get<T>(IServiceProvider services) where T : notnull => services.GetRequiredService<T>();
