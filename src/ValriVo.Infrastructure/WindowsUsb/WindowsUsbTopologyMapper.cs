@@ -43,13 +43,13 @@ public sealed class WindowsUsbTopologyMapper
             if(item.RemovableFromParent==true)return UsbConnectionPath.ExternalHub;
             if(item.RemovableFromParent==null)return UsbConnectionPath.Unknown;
         }
-        var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase){item.InstanceId};var parent=item;var passedRemovableHub=false;
+        var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase){item.InstanceId};var current=item;var passedUnknownHub=false;
         for(var depth=0;depth<24;depth++)
         {
-            if(string.IsNullOrWhiteSpace(parent.ParentInstanceId)||!byId.TryGetValue(parent.ParentInstanceId,out var next)||!seen.Add(next.InstanceId))return UsbConnectionPath.Unknown;
-            if(IsRootHub(next))return passedRemovableHub?UsbConnectionPath.Unknown:UsbConnectionPath.BuiltInPort;
-            if(IsHub(next)){if(next.RemovableFromParent==true)return UsbConnectionPath.ExternalHub;if(next.RemovableFromParent==null)passedRemovableHub=true;}
-            parent=next;
+            if(string.IsNullOrWhiteSpace(current.ParentInstanceId)||!byId.TryGetValue(current.ParentInstanceId,out var next)||!seen.Add(next.InstanceId))return UsbConnectionPath.Unknown;
+            if(IsRootHub(next))return passedUnknownHub?UsbConnectionPath.Unknown:UsbConnectionPath.BuiltInPort;
+            if(IsHub(next)){if(next.RemovableFromParent==true)return UsbConnectionPath.ExternalHub;if(next.RemovableFromParent==null)passedUnknownHub=true;}
+            current=next;
         }
         return UsbConnectionPath.Unknown;
     }

@@ -36,7 +36,7 @@ public sealed record WindowsPnpDeviceSnapshot(
     bool? RemovableFromParent)
 {
     /// <summary>这台设备是从别的电脑通过 USB/IP 接进来的：它不是本机自己的 USB，不能再共享出去。</summary>
-    public bool Present => UsbIpPort.HasValue;
+    public bool IsUsbIpAttached => UsbIpPort.HasValue;
 }
 
 /// <summary><c>usbipd state</c> 里的一只设备。</summary>

@@ -6,15 +6,15 @@ namespace ValriVo.Windows.Usb.Identity;
 
 public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySource
 {
-    private WindowsTokenIdentityOptions m_options;
-    private IWindowsTokenMiddlewareDiscovery m_middlewareDiscovery;
+    private WindowsTokenIdentityOptions _options;
+    private IWindowsTokenMiddlewareDiscovery _middlewareDiscovery;
     private const uint CkrOk = 0x00000000;
     private const uint CkrCryptokiAlreadyInitialized = 0x00000191;
 
     public Pkcs11WindowsTokenIdentitySource(WindowsTokenIdentityOptions options, IWindowsTokenMiddlewareDiscovery middlewareDiscovery)
     {
-        m_options = options;
-        m_middlewareDiscovery = middlewareDiscovery;
+        _options = options;
+        _middlewareDiscovery = middlewareDiscovery;
     }
 
     public Task<IReadOnlyList<WindowsTokenIdentityCandidate>> DiscoverAsync(WindowsUsbInventoryItem usbDevice, IReadOnlyList<WindowsUsbInventoryItem> currentInventory, CancellationToken cancellationToken)
@@ -24,7 +24,7 @@ public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySour
             return Task.FromResult<IReadOnlyList<WindowsTokenIdentityCandidate>>(Array.Empty<WindowsTokenIdentityCandidate>());
         }
 
-        var configured = m_options.Pkcs11Modules
+        var configured = _options.Pkcs11Modules
             .Where(binding => string.Equals(NormalizeHex(binding.Vid), usbDevice.Vid, StringComparison.OrdinalIgnoreCase) &&
                               string.Equals(NormalizeHex(binding.Pid), usbDevice.Pid, StringComparison.OrdinalIgnoreCase) &&
                               (string.IsNullOrWhiteSpace(binding.InstanceIdContains) ||
@@ -70,14 +70,14 @@ public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySour
             }
         }
 
-        if (m_options.AutoDiscovery.Enabled && !WindowsTokenIdentityAutoBinding.CanBindAutomatically(usbDevice, currentInventory))
+        if (_options.AutoDiscovery.Enabled && !WindowsTokenIdentityAutoBinding.CanBindAutomatically(usbDevice, currentInventory))
         {
             WindowsTokenIdentityTrace.Note("  没有去问厂商程序：这只 USB 不像证书锁，或者同时插着不止一只像证书锁的 USB，对不上是哪一只");
         }
-        else if (m_options.AutoDiscovery.Enabled)
+        else if (_options.AutoDiscovery.Enabled)
         {
-            var discoveredCandidates = new List<(Pkcs11TokenInfo Serial, WindowsTokenMiddlewareModule Module)>();
-            var modules = m_middlewareDiscovery.Discover(cancellationToken).Where(module => module.Kind == WindowsTokenMiddlewareKind.Pkcs11).ToArray();
+            var discoveredCandidates = new List<(Pkcs11TokenInfo Token, WindowsTokenMiddlewareModule Module)>();
+            var modules = _middlewareDiscovery.Discover(cancellationToken).Where(module => module.Kind == WindowsTokenMiddlewareKind.Pkcs11).ToArray();
             if (modules.Length == 0)
             {
                 WindowsTokenIdentityTrace.Note("  这台电脑上没找到这一类厂商程序");
@@ -105,7 +105,7 @@ public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySour
             }
 
             var distinctSerials = discoveredCandidates
-                .GroupBy(item => item.Serial.SerialNumber, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(item => item.Token.SerialNumber, StringComparer.OrdinalIgnoreCase)
                 .Select(group => group.First())
                 .ToArray();
             if (distinctSerials.Length > 1)
@@ -115,7 +115,7 @@ public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySour
 
             if (distinctSerials.Length == 1)
             {
-                candidates.Add(new WindowsTokenIdentityCandidate("Pkcs11TokenSerial", distinctSerials[0].Serial.SerialNumber, "pkcs11-auto:" + distinctSerials[0].Module.DiscoveryEvidence + ":single-token-usb-single-token", 90, Path.GetFileName(distinctSerials[0].Module.ModulePath)));
+                candidates.Add(new WindowsTokenIdentityCandidate("Pkcs11TokenSerial", distinctSerials[0].Token.SerialNumber, "pkcs11-auto:" + distinctSerials[0].Module.DiscoveryEvidence + ":single-token-usb-single-token", 90, Path.GetFileName(distinctSerials[0].Module.ModulePath)));
             }
         }
 
@@ -175,14 +175,14 @@ public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySour
                 return Array.Empty<Pkcs11TokenInfo>();
             }
 
-            var items = Marshal.AllocHGlobal(checked((int)(count * sizeof(uint))));
+            var slotList = Marshal.AllocHGlobal(checked((int)(count * sizeof(uint))));
             try
             {
-                EnsureOk(getSlotList(1, items, ref count), "C_GetSlotList");
+                EnsureOk(getSlotList(1, slotList, ref count), "C_GetSlotList");
                 var results = new List<Pkcs11TokenInfo>();
                 for (var index = 0; index < count; index++)
                 {
-                    var slotId = (uint)Marshal.ReadInt32(items, index * sizeof(uint));
+                    var slotId = (uint)Marshal.ReadInt32(slotList, index * sizeof(uint));
                     var info = CkTokenInfo.Create();
                     if (getTokenInfo(slotId, ref info) == CkrOk)
                     {
@@ -194,7 +194,7 @@ public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySour
             }
             finally
             {
-                Marshal.FreeHGlobal(items);
+                Marshal.FreeHGlobal(slotList);
             }
         }
         finally
@@ -212,8 +212,7 @@ public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySour
 
     private static T GetDelegate<T>(nint handle, string name) where T : Delegate
     {
-        var pointer = NativeLibrary.GetExport(handle, name);
-        return Marshal.GetDelegateForFunctionPointer<T>(pointer);
+        return Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(handle, name));
     }
 
     private static void EnsureOk(uint rv, string operation)

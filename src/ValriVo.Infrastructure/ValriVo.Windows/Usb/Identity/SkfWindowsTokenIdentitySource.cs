@@ -47,11 +47,11 @@ public sealed class SkfWindowsTokenIdentitySource : IWindowsTokenIdentitySource
                 {
                     continue;
                 }
-                foreach (SkfDeviceInfo nested in deviceInfos.Where(device => IsUsableSerial(device.SerialNumber)))
+                foreach (SkfDeviceInfo deviceInfo in deviceInfos.Where(device => IsUsableSerial(device.SerialNumber)))
                 {
                     candidates.Add(new WindowsTokenIdentityCandidate(
                         "VendorProviderIdentity",
-                        nested.SerialNumber,
+                        deviceInfo.SerialNumber,
                         explicitBinding ? $"skf-configured-instance:{binding.InstanceIdContains}" : "skf-configured-single-usb-single-device",
                         explicitBinding ? 100 : 90,
                         Path.GetFileName(modulePath)));

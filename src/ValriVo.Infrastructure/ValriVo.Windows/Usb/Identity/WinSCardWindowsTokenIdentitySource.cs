@@ -148,12 +148,12 @@ public sealed class WinSCardWindowsTokenIdentitySource : IWindowsTokenIdentitySo
         try
         {
             uint characters = 0;
-            int list = SCardListReaders(context, null, IntPtr.Zero, ref characters);
-            if (list == ScardENoReadersAvailable || characters <= 1)
+            int status = SCardListReaders(context, null, IntPtr.Zero, ref characters);
+            if (status == ScardENoReadersAvailable || characters <= 1)
             {
                 return result;
             }
-            if (list != ScardSuccess || characters > 65536)
+            if (status != ScardSuccess || characters > 65536)
             {
                 return result;
             }
@@ -161,8 +161,8 @@ public sealed class WinSCardWindowsTokenIdentitySource : IWindowsTokenIdentitySo
             IntPtr buffer = Marshal.AllocHGlobal(checked((int)(characters * sizeof(char))));
             try
             {
-                list = SCardListReaders(context, null, buffer, ref characters);
-                if (list != ScardSuccess)
+                status = SCardListReaders(context, null, buffer, ref characters);
+                if (status != ScardSuccess)
                 {
                     return result;
                 }
@@ -173,7 +173,7 @@ public sealed class WinSCardWindowsTokenIdentitySource : IWindowsTokenIdentitySo
                     string? instanceId = GetReaderDeviceInstanceId(context, name);
                     if (!string.IsNullOrWhiteSpace(instanceId))
                     {
-                        result.Add(new ReaderSnapshot(name.Trim(), instanceId!.Trim()));
+                        result.Add(new ReaderSnapshot(name.Trim(), instanceId.Trim()));
                     }
                 }
             }
@@ -233,18 +233,18 @@ public sealed class WinSCardWindowsTokenIdentitySource : IWindowsTokenIdentitySo
             try
             {
                 uint length = 0;
-                int attribute = SCardGetAttrib(card, ScardAttrVendorIfdSerialNo, IntPtr.Zero, ref length);
-                if (attribute != ScardSuccess || length == 0 || length > 1024)
+                int status = SCardGetAttrib(card, ScardAttrVendorIfdSerialNo, IntPtr.Zero, ref length);
+                if (status != ScardSuccess || length == 0 || length > 1024)
                 {
-                    WindowsTokenIdentityTrace.Note($"  {readerName}：不提供序列号 0x{attribute:X8}");
+                    WindowsTokenIdentityTrace.Note($"  {readerName}：不提供序列号 0x{status:X8}");
                     return null;
                 }
 
                 IntPtr buffer = Marshal.AllocHGlobal(checked((int)length));
                 try
                 {
-                    attribute = SCardGetAttrib(card, ScardAttrVendorIfdSerialNo, buffer, ref length);
-                    if (attribute != ScardSuccess || length == 0)
+                    status = SCardGetAttrib(card, ScardAttrVendorIfdSerialNo, buffer, ref length);
+                    if (status != ScardSuccess || length == 0)
                     {
                         return null;
                     }
@@ -298,7 +298,7 @@ public sealed class WinSCardWindowsTokenIdentitySource : IWindowsTokenIdentitySo
 
     private static bool IsUsableSerial(string? value)
     {
-        if (string.IsNullOrWhiteSpace(value) || value!.Length < 4 || value.Length > 128)
+        if (string.IsNullOrWhiteSpace(value) || value.Length < 4 || value.Length > 128)
         {
             return false;
         }

@@ -8,7 +8,7 @@ public static partial class HostUsbInventoryBuilder
     public static IReadOnlyList<WindowsUsbInventoryItem> Build(IReadOnlyList<UsbIpdDevice> usbipd, IReadOnlyList<WindowsPnpDeviceSnapshot> pnp)
     {
         var snapshots = BuildSnapshots(pnp);
-        var attached = pnp.Where(d => d.Present).Select(d => d.InstanceId.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var attached = pnp.Where(d => d.IsUsbIpAttached).Select(d => d.InstanceId.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var items = new List<WindowsUsbInventoryItem>();
         foreach (var d in usbipd)
         {
@@ -61,7 +61,7 @@ public static partial class HostUsbInventoryBuilder
         IReadOnlyList<WindowsPnpDeviceSnapshot> pnp)
     {
         var snapshots = BuildSnapshots(pnp).ToDictionary(item => item.InstanceId, StringComparer.OrdinalIgnoreCase);
-        var attached = pnp.Where(device => device.Present).Select(device => device.InstanceId.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var attached = pnp.Where(device => device.IsUsbIpAttached).Select(device => device.InstanceId.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var items = new List<WindowsUsbInventoryItem>();
         foreach (var device in usbipd)
         {
