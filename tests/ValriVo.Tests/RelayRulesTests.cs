@@ -94,7 +94,8 @@ public class RelayRulesTests
     {
         UsbIpCapturedDevice? device = null;
         IReadOnlyList<UsbIpExchange> exchanges = [];
-        var capture = new UsbIpOpeningCapture(new UsbIpCaptureMemorySink((d, e, _) => (device, exchanges) = (d, e)), UsbIpOpeningCapture.SampleLimits);
+        var reason = "";
+        var capture = new UsbIpOpeningCapture(new UsbIpCaptureMemorySink((d, e, r) => (device, exchanges, reason) = (d, e, r)), UsbIpOpeningCapture.SampleLimits);
 
         var reply = new byte[8 + 312];
         BinaryPrimitives.WriteUInt16BigEndian(reply, 0x0111);
@@ -109,11 +110,28 @@ public class RelayRulesTests
             capture.Observe(RelayStreamDirection.ClientToProvider, Submit(seq, 18, [0x80, 6, 0, 1, 0, 0, 18, 0]));
             capture.Observe(RelayStreamDirection.ProviderToClient, [.. Returned(seq, 18), .. new byte[18]]);
         }
+        for (uint seq = 10; seq < 10 + 256; seq++) // 撤回的请求只有撤回应答，没有 RET_SUBMIT
+        {
+            capture.Observe(RelayStreamDirection.ClientToProvider, [.. Submit(seq, 8, new byte[8]), .. Unlink(2, seq + 1000, seq)]);
+            capture.Observe(RelayStreamDirection.ProviderToClient, Unlink(4, seq + 1000, unchecked((uint)-104)));
+        }
+        capture.Observe(RelayStreamDirection.ClientToProvider, Submit(4, 18, [0x80, 6, 0, 1, 0, 0, 18, 0]));
+        capture.Observe(RelayStreamDirection.ProviderToClient, [.. Returned(4, 18), .. new byte[18]]);
         capture.Dispose();
 
         Assert.Equal(new UsbIpCapturedDevice("096E", "0703", "0000", "FF/00/00", 1), device);
         var exchange = Assert.Single(exchanges);
-        Assert.True(exchange is { Endpoint: 0, IsIn: true, ReceivedLength: 18, Repeats: 2 });
+        Assert.True(exchange is { Endpoint: 0, IsIn: true, ReceivedLength: 18, Repeats: 3 });
+        Assert.Equal("连接结束", reason);
+    }
+
+    internal static byte[] Unlink(uint command, uint seq, uint field)
+    {
+        var header = new byte[48];
+        BinaryPrimitives.WriteUInt32BigEndian(header, command);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(4), seq);
+        BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(20), field);
+        return header;
     }
 
     internal static byte[] Submit(uint seq, uint length, byte[] setup)

@@ -69,8 +69,10 @@ public sealed class RelayTransportTests(RemoteServiceFixture service)
         observers.Observe(RelayStreamDirection.ClientToProvider, submit[20..]);
         observers.Observe(RelayStreamDirection.ProviderToClient, reply);
         Assert.StartsWith("往返 2 次", turnaround.Summary()); // 导入一问一答，URB 一问一答
+        observers.Observe(RelayStreamDirection.ClientToProvider, [.. RelayRulesTests.Submit(8, 8, new byte[8]), .. RelayRulesTests.Unlink(2, 9, 8)]);
+        observers.Observe(RelayStreamDirection.ProviderToClient, RelayRulesTests.Unlink(4, 9, unchecked((uint)-104)));
         Assert.StartsWith("URB 1 个（读 0，写 1）", urbs.Summary());
-        Assert.Contains("未回应 0 个", urbs.Summary());
+        Assert.Contains("撤回 1 个，未回应 0 个", urbs.Summary());
     }
 
     [Fact]

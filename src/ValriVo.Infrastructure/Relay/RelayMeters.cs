@@ -58,6 +58,7 @@ public sealed class UsbIpUrbMeter(bool clientSide) : IRelayStreamObserver
     private const int HeaderSize = UsbIpOpeningCapture.HeaderSize;
     private readonly object _gate = new();
     private readonly Dictionary<uint, (long At, bool IsIn)> _pending = [];
+    private readonly Dictionary<uint, uint> _unlinking = [];
     private readonly Side _toProvider = new(clientSide ? UsbIpImportRequestGuard.FrameSize : 0, HeaderSize);
     private readonly Side _toClient = new(0, UsbIpOpeningCapture.ImportReplyHeaderSize);
     private int _in, _out, _unlinks;
@@ -138,8 +139,10 @@ public sealed class UsbIpUrbMeter(bool clientSide) : IRelayStreamObserver
                 break;
             case UsbIpOpeningCapture.CmdUnlink:
                 _unlinks++;
+                _unlinking[sequence] = U32(header, 20);
                 break;
             case UsbIpOpeningCapture.RetUnlink:
+                if (_unlinking.Remove(sequence, out var unlinked)) _pending.Remove(unlinked);
                 break;
             default:
                 _stopped = $"出现了不认识的命令 {command:X8}";

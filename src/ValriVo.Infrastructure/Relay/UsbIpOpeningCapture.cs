@@ -29,6 +29,7 @@ public sealed class UsbIpOpeningCapture : IRelayStreamObserver, IDisposable
     private readonly TimeProvider _time;
     private readonly object _gate = new();
     private readonly Dictionary<uint, Pending> _pending = new();
+    private readonly Dictionary<uint, uint> _unlinking = new();
     private readonly List<byte> _importReply = [];
     private readonly Framer _client;
     private readonly Framer _provider;
@@ -144,6 +145,7 @@ public sealed class UsbIpOpeningCapture : IRelayStreamObserver, IDisposable
             }
             else if (command == CmdUnlink)
             {
+                _unlinking[U32(header, 4)] = U32(header, 20);
                 _client.Expect(0);
             }
             else if (command == CmdSubmit)
@@ -185,6 +187,12 @@ public sealed class UsbIpOpeningCapture : IRelayStreamObserver, IDisposable
             }
             else if (command == RetUnlink)
             {
+                // 撤回成功的请求不会再有 RET_SUBMIT；撤回晚了的，它的 RET_SUBMIT 已经先到。
+                if (_unlinking.Remove(U32(header, 4), out var unlinked))
+                {
+                    _pending.Remove(unlinked);
+                }
+
                 _provider.Expect(0);
             }
             else if (command == RetSubmit)

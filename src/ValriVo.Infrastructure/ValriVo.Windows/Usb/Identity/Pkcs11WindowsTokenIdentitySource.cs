@@ -67,6 +67,7 @@ public sealed class Pkcs11WindowsTokenIdentitySource : IWindowsTokenIdentitySour
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
+                WindowsTokenIdentityTrace.Note($"  {binding.ModulePath}：出错 {exception.GetType().Name} {exception.Message}");
             }
         }
 

@@ -59,6 +59,7 @@ public sealed class SkfWindowsTokenIdentitySource : IWindowsTokenIdentitySource
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
+                WindowsTokenIdentityTrace.Note($"  {binding.ModulePath}：出错 {exception.GetType().Name} {exception.Message}");
             }
         }
 
