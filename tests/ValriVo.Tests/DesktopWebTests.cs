@@ -68,6 +68,27 @@ public class DesktopWebTests(RemoteServiceFixture service)
         using var logText = new StreamReader(log.Open());
         Assert.Contains("页面出错 Source=settings.js Message=按钮点不动", await logText.ReadToEndAsync());
     }
+
+    [Fact]
+    public void Diagnostic_log_keeps_ten_files_and_removes_the_oldest_part_of_a_day_first()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var logs = Directory.CreateDirectory(Path.Combine(data, "logs")).FullName;
+        var day = TimeProvider.System.GetLocalNow().ToString("yyyyMMdd");
+        for (var part = 0; part < 10; part++)
+        {
+            using var full = File.Create(Path.Combine(logs, part == 0 ? $"wujieca-{day}.log" : $"wujieca-{day}-{part:00}.log"));
+            full.SetLength(5L << 20);
+        }
+
+        using (var log = new ValriVo.Web.Diagnostics.DiagnosticLog(data))
+        {
+            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(log.CreateLogger("Test"), "第十一份");
+            Assert.Equal(Enumerable.Range(1, 10).Select(part => $"wujieca-{day}-{part:00}.log"), log.Files().Select(Path.GetFileName));
+        }
+
+        Directory.Delete(data, true);
+    }
 }
 
 [Collection(UsbStandInCollection.Name)]

@@ -309,9 +309,10 @@ public sealed class ClientConnectionService : IAsyncDisposable {
         public CancellationTokenSource Cancellation { get; } = new();
         public Task? Task { get; set; }
         public volatile bool Ended;
+        private readonly object _gate = new();
         private volatile LocalConnectionStatus _status = new("preparing", "正在准备连接…");
         public LocalConnectionStatus Status => _status;
-        public void SetPath(string path, bool? direct) => _status = _status with { Path = path, Direct = direct };
-        public void Set(string state, string message) => _status = _status with { State = state, Message = message };
+        public void SetPath(string path, bool? direct) { lock (_gate) _status = _status with { Path = path, Direct = direct }; }
+        public void Set(string state, string message) { lock (_gate) _status = _status with { State = state, Message = message }; }
     }
 }

@@ -149,7 +149,7 @@ public sealed class DiagnosticLog : ILoggerProvider
         var oldest = now.AddDays(-(KeepDays - 1)).ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
         var files = System.IO.Directory.GetFiles(Directory, "wujieca-*.log")
-            .OrderBy(static item => item, StringComparer.Ordinal).ToArray();
+            .OrderBy(static item => Path.GetFileNameWithoutExtension(item), StringComparer.Ordinal).ToArray();
 
         // 按日期删早于七天的；剩下的再从最老的删到十份以内。
         // 文件名带日期，按名排就是按时间排，不靠 CreationTime —— 解压、

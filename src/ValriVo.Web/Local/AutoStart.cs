@@ -11,7 +11,19 @@ public sealed class AutoStart
     private const string Name = "WujieCA";
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-    public bool IsEnabled => OperatingSystem.IsWindows() && Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue(Name) is string;
+    public bool IsEnabled
+    {
+        get
+        {
+            if (!OperatingSystem.IsWindows())
+            {
+                return false;
+            }
+
+            using var key = Registry.CurrentUser.OpenSubKey(RunKey);
+            return key?.GetValue(Name) is string;
+        }
+    }
 
     public void Enable()
     {
